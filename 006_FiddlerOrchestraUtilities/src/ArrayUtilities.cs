@@ -8,7 +8,7 @@ namespace FiddlerOrchestra.Utilities {
     /// Result is a four-byte big-endian length, then the bytes; a five-byte array gives 00 00 00 05
     /// followed by its five bytes.
     /// </summary>
-    public static byte[] PrependWithArrayLength(byte[] array) {
+    public static byte[] PrependWithArrayLength(this byte[] array) {
       byte[] prefixBytes = BitConverter.GetBytes(array.Length);
       FixEndianessIfNeeded(prefixBytes);
 
@@ -19,7 +19,7 @@ namespace FiddlerOrchestra.Utilities {
       return result;
     }
 
-    public static int ExtractInteger(byte[] buffer, int index) {
+    public static int ExtractInteger(this byte[] buffer, int index) {
       var intBytes = new byte[Int32SizeInBytes];
       // Copying first leaves the caller's buffer unreversed; throws if fewer than four bytes
       // remain after index.
