@@ -14,7 +14,7 @@ namespace FiddlerOrchestra.Client.NetCore
         {
             services.AddDistributedMemoryCache()
                 .AddSession()
-                .AddMvc().AddSessionStateTempDataProvider();
+                .AddMvc(options => options.EnableEndpointRouting = false).AddSessionStateTempDataProvider();
             services.AddClientConnectionManager().AddCertificateProvider()
                 .AddFiddlerProxyManager().AddProxyServices().AddFiddlerSessionStateEventSubscriber();
         }
