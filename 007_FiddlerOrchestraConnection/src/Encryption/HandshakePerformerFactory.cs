@@ -1,3 +1,4 @@
+using FiddlerOrchestra.Connection.Handshake.Performers;
 using System;
 
 namespace FiddlerOrchestra.Connection.Encryption

@@ -1,0 +1,12 @@
+namespace FiddlerOrchestra.Connection
+{
+    public enum ConnectionStatus
+    {
+        Connected,
+        Closed,
+        Dropped,
+        HandshakeFailed,
+        IncompatibleProtocolVersions,
+        DecryptionFailed
+    }
+}

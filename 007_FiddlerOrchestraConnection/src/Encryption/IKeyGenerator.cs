@@ -1,0 +1,7 @@
+namespace FiddlerOrchestra.Connection.Encryption
+{
+    public interface IKeyGenerator
+    {
+        byte[] GenerateKey();
+    }
+}
