@@ -103,6 +103,8 @@ namespace Fiddler
             TextBox txtView = new TextBox();
             txtView.Multiline = true;
             txtView.ReadOnly = true;
+            txtView.BackColor = SystemColors.Window;
+            txtView.ForeColor = SystemColors.WindowText;
             txtView.WordWrap = false;
             txtView.ScrollBars = ScrollBars.Both;
             txtView.Font = new Font(FontFamily.GenericMonospace, 9f);
