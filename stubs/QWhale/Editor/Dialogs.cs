@@ -65,6 +65,7 @@ namespace QWhale.Editor.Dialogs
         {
             c.Location = new Point(x, y);
             c.Width = width;
+            c.TabIndex = Controls.Count;
             Controls.Add(c);
         }
 
