@@ -102,9 +102,6 @@ namespace Fiddler
         {
             TextBox txtView = new TextBox();
             txtView.Multiline = true;
-            txtView.ReadOnly = true;
-            txtView.BackColor = SystemColors.Window;
-            txtView.ForeColor = SystemColors.WindowText;
             txtView.WordWrap = false;
             txtView.ScrollBars = ScrollBars.Both;
             txtView.Font = new Font(FontFamily.GenericMonospace, 9f);
@@ -288,8 +285,8 @@ namespace Fiddler
             string[] arrArgs = Utilities.Parameterize(sCommand);
             if (arrArgs.Length == 4 && string.Equals(arrArgs[0], "prefs", StringComparison.OrdinalIgnoreCase) && string.Equals(arrArgs[1], "set", StringComparison.OrdinalIgnoreCase))
             {
-                FiddlerApplication.Prefs.SetStringPref(arrArgs[2], arrArgs[3]);
                 sbpInfo.Text = "Pref " + arrArgs[2] + " = " + arrArgs[3];
+                FiddlerApplication.Prefs.SetStringPref(arrArgs[2], arrArgs[3]);
                 return true;
             }
             foreach (IFiddlerExtension oExtension in listExtensions)
