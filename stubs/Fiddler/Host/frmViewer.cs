@@ -27,6 +27,7 @@ namespace Fiddler
 
         internal readonly List<IFiddlerExtension> listExtensions = new List<IFiddlerExtension>();
         internal readonly List<Inspector2> listInspectors = new List<Inspector2>();
+        private readonly Dictionary<Inspector2, TabPage> dictInspectorPages = new Dictionary<Inspector2, TabPage>();
         private readonly TabPage pageInspectors;
         private readonly TabControl tabsRequest, tabsResponse;
         private readonly TextBox txtRequestRaw, txtResponseRaw, txtExec;
@@ -126,6 +127,25 @@ namespace Fiddler
             // The host's own Raw page stays first.
             oTabs.TabPages.Insert(iIndex + 1, oPage);
             listInspectors.Add(oInspector);
+            dictInspectorPages[oInspector] = oPage;
+        }
+
+        /// <summary>Shows the tab of the inspector that scores the MIME type highest, if any scores above zero.</summary>
+        private void SelectBestInspector(TabControl oTabs, bool bRequest, HTTPHeaders oHeaders)
+        {
+            if (oHeaders == null || !oHeaders.Exists("Content-Type")) return;
+            string sMIMEType = Utilities.TrimAfter(oHeaders["Content-Type"], ';').Trim().ToLowerInvariant();
+            int iBestScore = 0;
+            foreach (Inspector2 oInspector in listInspectors)
+            {
+                if ((oInspector is IRequestInspector2) != bRequest) continue;
+                int iScore = oInspector.ScoreForContentType(sMIMEType);
+                if (iScore > iBestScore)
+                {
+                    iBestScore = iScore;
+                    oTabs.SelectedTab = dictInspectorPages[oInspector];
+                }
+            }
         }
 
         private void OnSelectionChanged()
@@ -210,6 +230,9 @@ namespace Fiddler
             tabsViews.SelectedTab = pageInspectors;
             Session[] arrSelected = GetSelectedSessions();
             FillInspectors(arrSelected.Length == 1 ? arrSelected[0] : null);
+            if (arrSelected.Length != 1) return;
+            SelectBestInspector(tabsRequest, true, arrSelected[0].oRequest.headers);
+            SelectBestInspector(tabsResponse, false, arrSelected[0].oResponse.headers);
         }
 
         [CodeDescription("Opens the TextWizard window with the given text.")]
