@@ -419,6 +419,7 @@ namespace QWhale.Editor
                 Box.Select(pos, length);
                 Box.SelectedText = insert;
                 source.text = Box.Text;
+                Box.Select(pos + insert.Length, 0);
             }
             finally { loading = false; }
             Box.ScrollToCaret();
