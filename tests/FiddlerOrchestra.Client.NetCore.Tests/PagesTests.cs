@@ -1,0 +1,179 @@
+namespace FiddlerOrchestra.Client.NetCore.Tests
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Net;
+    using System.Net.Http;
+    using System.Net.Sockets;
+    using System.Security.Cryptography.X509Certificates;
+    using System.Threading.Tasks;
+    using Connection;
+    using Connection.Encryption;
+    using Connection.Handshake;
+    using Connection.Handshake.PerformerBuilders;
+    using Connection.Transport;
+    using Microsoft.AspNetCore;
+    using Microsoft.AspNetCore.Hosting;
+    using Microsoft.AspNetCore.Mvc.Testing;
+    using Xunit;
+    using OperatingSystem = Connection.Handshake.OperatingSystem;
+
+    /// <summary>
+    /// Drives the console's pages in-process through the real Startup; the form posts are the ones the
+    /// views render. One class, so the engine's global state is never shared by tests running at once.
+    /// </summary>
+    public class PagesTests : IClassFixture<PagesTests.Console>
+    {
+        public class Console : WebApplicationFactory<Startup>
+        {
+            // Program builds its host with the old WebHost builder, which the factory cannot find by itself.
+            protected override IWebHostBuilder CreateWebHostBuilder() => WebHost.CreateDefaultBuilder().UseStartup<Startup>();
+        }
+
+        private readonly HttpClient client;
+
+        public PagesTests(Console console)
+        {
+            client = console.CreateClient();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private async Task<string> Post(string path, params (string, string)[] fields)
+        {
+            var form = new List<KeyValuePair<string, string>>();
+            foreach ((string key, string value) in fields)
+            {
+                form.Add(new KeyValuePair<string, string>(key, value));
+            }
+
+            HttpResponseMessage response = await client.PostAsync(path, new FormUrlEncodedContent(form));
+            return await response.Content.ReadAsStringAsync();
+        }
+
+        [Fact]
+        public async Task ProxyStartsAndStopsThroughTheSessionRequest()
+        {
+            int port = FreePort();
+            string page = await Post("/Proxy/Start", ("ListenPort", port.ToString()), ("AllowRemoteClients", "false"));
+            Assert.Contains($"Proxy: listening on port {port};", page);
+            using (var probe = new TcpClient())
+            {
+                await probe.ConnectAsync(IPAddress.Loopback, port);
+            }
+
+            page = await Post("/Proxy/Stop");
+            Assert.Contains("The proxy has stopped.", page);
+            Assert.Contains("Proxy: not listening;", page);
+
+            page = await client.GetStringAsync("/Proxy");
+            Assert.Contains("Proxy: not listening;", page);
+            await Assert.ThrowsAnyAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Loopback, port));
+        }
+
+        [Fact]
+        public async Task HttpReverseProxyStartsAndStops()
+        {
+            int port = FreePort();
+            string page = await Post("/HttpReverseProxy/Start", ("ListenPort", port.ToString()), ("HostPort", "8080"));
+            Assert.Contains($"HTTP reverse proxy: listening on port {port} as reverse proxy for port 8080;", page);
+
+            page = await Post("/HttpReverseProxy/Stop");
+            Assert.Contains("HTTP reverse proxy: not listening;", page);
+        }
+
+        [Fact]
+        public async Task HttpsReverseProxyStartsWithARootCertificateAndStops()
+        {
+            await Post("/HttpsCertificate/Create");
+            int port = FreePort();
+            string page = await Post("/HttpsReverseProxy/Start", ("ListenPort", port.ToString()), ("HostName", "localhost"), ("HostPort", "8443"));
+            Assert.Contains($"HTTPS reverse proxy: listening on port {port} as localhost:8443;", page);
+
+            page = await Post("/HttpsReverseProxy/Stop");
+            Assert.Contains("HTTPS reverse proxy: not listening;", page);
+        }
+
+        [Fact]
+        public async Task CreateGivesARootCertificate()
+        {
+            string page = await Post("/HttpsCertificate/Create");
+            Assert.Contains("Success: The HTTPS root certificate has been created.", page);
+            Assert.Contains("HTTPS root certificate: exists;", page);
+        }
+
+        [Fact]
+        public async Task DownloadGivesAPkcs12ThatOpensWithItsPassword()
+        {
+            await Post("/HttpsCertificate/Create");
+            X509Certificate2 root = X509CertificateLoader.LoadPkcs12(await Download("secret"), "secret");
+            Assert.True(root.HasPrivateKey);
+        }
+
+        [Fact]
+        public async Task UploadLoadsAPkcs12FileFromThisMachine()
+        {
+            await Post("/HttpsCertificate/Create");
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, await Download("secret"));
+
+            string page = await Post("/HttpsCertificate/Upload", ("Pkcs12UploadRequestModel.Filepath", path), ("Pkcs12UploadRequestModel.Password", "secret"), ("Pkcs12UploadRequestModel.Alias", "root"));
+            File.Delete(path);
+            Assert.Contains("Success: The HTTPS root certificate has been loaded.", page);
+        }
+
+        private async Task<byte[]> Download(string password)
+        {
+            HttpResponseMessage response = await client.PostAsync("/HttpsCertificate/Download", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["Pkcs12DownloadRequestModel.Password"] = password,
+                ["Pkcs12DownloadRequestModel.Alias"] = "root"
+            }));
+            Assert.Equal("application/x-pkcs12", response.Content.Headers.ContentType.MediaType);
+            return await response.Content.ReadAsByteArrayAsync();
+        }
+
+        [Fact]
+        public async Task ConnectWithAWrongKeyShowsTheError()
+        {
+            int port = FreePort();
+            IKeyGenerator keys = KeyGeneratorFactory.Instance.GetAesGcmKeyGenerator();
+            var deviceIds = new DeviceIds();
+            IAesGcmEncryptionEngine engine = EncryptionEngineFactory.Instance.CreateServerAesGcmEngine(deviceIds.GenerateId());
+            engine.KeyBytes = keys.GenerateKey();
+            IConnectionAcceptor controller = ConnectionFactory.Instance.CreateAcceptor(port, engine, HandshakePerformerBuilder.Instance
+                .BuildServerHandshakePerformer(new SystemInformation(OperatingSystem.Linux, "controller"))
+                .WithAesGcmEncryptionHandshake(deviceIds).WithProtocolVersionHandshake().Build());
+            Assert.True(controller.Start().IsSuccessful);
+            _ = controller.AcceptAsync();
+
+            string page = await Post("/OrchestraConnection/Connect", ("Ip", "127.0.0.1"), ("Port", port.ToString()), ("PrivateKey", Convert.ToBase64String(keys.GenerateKey())));
+            await controller.TryStopAsync();
+            Assert.Contains("Error: ", page);
+            Assert.DoesNotContain("Orchestra: connected;", page);
+        }
+
+        private class DeviceIds : IDeviceIdGenerator
+        {
+            public byte[] GenerateId() => new byte[] { 1, 2, 3, 4, 0, 0, 0, 1 };
+        }
+
+        [Theory]
+        [InlineData("/About", "Fiddler Orchestra client for .NET Core")]
+        [InlineData("/Error", "An error occurred while processing your request.")]
+        public async Task CompiledPagesRenderInTheLayout(string path, string text)
+        {
+            string page = await client.GetStringAsync(path);
+            Assert.Contains(text, page);
+            Assert.Contains("<a href=\"/OrchestraConnection\">", page);
+        }
+    }
+}
