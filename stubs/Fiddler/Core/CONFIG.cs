@@ -1,5 +1,7 @@
 // Stand-in for outside code: the engine settings of the host program's configuration class,
-// as the proxy was last started.
+// as the proxy was last started, and the encoding of header text.
+using System.Text;
+
 namespace Fiddler
 {
     public static partial class CONFIG
@@ -12,5 +14,8 @@ namespace Fiddler
 
         [CodeDescription("True when the proxy was last started to accept remote clients.")]
         public static bool bAllowRemoteConnections;
+
+        [CodeDescription("Encoding of HTTP header text.")]
+        public static Encoding oHeaderEncoding = Encoding.UTF8;
     }
 }

@@ -14,7 +14,6 @@ namespace Fiddler
 
     public abstract class HTTPHeaders
     {
-        internal static readonly Encoding oEncoding = new UTF8Encoding(false);
         protected readonly List<HTTPHeaderItem> storage = new List<HTTPHeaderItem>();
 
         [CodeDescription("Protocol version, such as HTTP/1.1.")]
@@ -63,7 +62,7 @@ namespace Fiddler
         [CodeDescription("Size of the headers in bytes.")]
         public long ByteCount()
         {
-            return oEncoding.GetByteCount(ToString(true, true));
+            return CONFIG.oHeaderEncoding.GetByteCount(ToString(true, true));
         }
 
         [CodeDescription("Replaces start line and headers with those parsed from the text.")]
@@ -136,7 +135,7 @@ namespace Fiddler
         [CodeDescription("The headers as bytes.")]
         public byte[] ToByteArray(bool bPrependVerbLine, bool bAppendEmptyLine, bool bIncludeProtocolAndHostInPath)
         {
-            return oEncoding.GetBytes(ToString(bPrependVerbLine, bAppendEmptyLine, bIncludeProtocolAndHostInPath));
+            return CONFIG.oHeaderEncoding.GetBytes(ToString(bPrependVerbLine, bAppendEmptyLine, bIncludeProtocolAndHostInPath));
         }
     }
 
@@ -167,7 +166,7 @@ namespace Fiddler
         [CodeDescription("The headers as bytes.")]
         public byte[] ToByteArray(bool bPrependStatusLine, bool bAppendEmptyLine)
         {
-            return oEncoding.GetBytes(ToString(bPrependStatusLine, bAppendEmptyLine));
+            return CONFIG.oHeaderEncoding.GetBytes(ToString(bPrependStatusLine, bAppendEmptyLine));
         }
     }
 }

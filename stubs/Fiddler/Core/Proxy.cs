@@ -109,7 +109,7 @@ namespace Fiddler
                 oS.Timers.FiddlerGotRequestHeaders = DateTime.Now;
                 oS.state = SessionStates.ReadingRequest;
                 HTTPRequestHeaders oHeaders = oS.oRequest.headers;
-                if (!oHeaders.AssignFromString(HTTPHeaders.oEncoding.GetString(arrHeaders))) return;
+                if (!oHeaders.AssignFromString(CONFIG.oHeaderEncoding.GetString(arrHeaders))) return;
                 if (bHttps) oHeaders.UriScheme = "https";
                 oS.oRequest.bClientSocketReused = iRequest > 0;
                 oS.sHost = Session.HostOf(oHeaders);
@@ -149,7 +149,7 @@ namespace Fiddler
         {
             oS.oResponse.headers = new HTTPResponseHeaders();
             oS.oResponse.headers.AssignFromString("HTTP/1.1 502 Bad Gateway\r\nContent-Type: text/plain; charset=utf-8\r\nConnection: close");
-            oS.responseBodyBytes = HTTPHeaders.oEncoding.GetBytes("The proxy could not reach " + oS.host + ": " + eX.Message);
+            oS.responseBodyBytes = CONFIG.oHeaderEncoding.GetBytes("The proxy could not reach " + oS.host + ": " + eX.Message);
             oS.oResponse.headers["Content-Length"] = oS.responseBodyBytes.Length.ToString();
             oS.BitFlags |= SessionFlags.ResponseGeneratedByFiddler;
         }
@@ -172,7 +172,7 @@ namespace Fiddler
                     byte[] arrHeaders = oServerPipe.ReadHeaders();
                     if (arrHeaders == null) throw new IOException("The server closed the connection without a response.");
                     if (oS.Timers.ServerBeginResponse.Ticks == 0) oS.Timers.ServerBeginResponse = oServerPipe.dtFirstByte;
-                    if (!oHeaders.AssignFromString(HTTPHeaders.oEncoding.GetString(arrHeaders))) throw new IOException("The server sent no valid status line.");
+                    if (!oHeaders.AssignFromString(CONFIG.oHeaderEncoding.GetString(arrHeaders))) throw new IOException("The server sent no valid status line.");
                 }
                 while (oHeaders.HTTPResponseCode >= 100 && oHeaders.HTTPResponseCode < 200);
                 oS.Timers.FiddlerGotResponseHeaders = DateTime.Now;
@@ -194,8 +194,8 @@ namespace Fiddler
             Pipe oPipe = new Pipe(oServer.GetStream());
             if (sGateway != null && !bGatewayDirect)
             {
-                oPipe.Write(HTTPHeaders.oEncoding.GetBytes("CONNECT " + sTarget + " HTTP/1.1\r\nHost: " + sTarget + "\r\n\r\n"), null);
-                if (!HTTPHeaders.oEncoding.GetString(oPipe.ReadHeaders() ?? new byte[0]).Contains(" 200 ")) throw new IOException("The gateway refused " + sTarget + ".");
+                oPipe.Write(CONFIG.oHeaderEncoding.GetBytes("CONNECT " + sTarget + " HTTP/1.1\r\nHost: " + sTarget + "\r\n\r\n"), null);
+                if (!CONFIG.oHeaderEncoding.GetString(oPipe.ReadHeaders() ?? new byte[0]).Contains(" 200 ")) throw new IOException("The gateway refused " + sTarget + ".");
             }
             if (!oS.isHTTPS || oS.isTunnel) return oPipe;
             SslStream oSsl = new SslStream(oPipe.oStream, false, (oSender, oCert, oChain, oErrors) => true);
@@ -331,7 +331,7 @@ namespace Fiddler
                 {
                     if (!Fill()) throw new IOException("The connection closed inside a chunked body.");
                     byte b = arrBuffer[iPos++];
-                    if (b == '\n') return HTTPHeaders.oEncoding.GetString(oData.ToArray()).Trim();
+                    if (b == '\n') return CONFIG.oHeaderEncoding.GetString(oData.ToArray()).Trim();
                     oData.WriteByte(b);
                 }
             }

@@ -118,7 +118,7 @@ namespace Fiddler
             if (iEnd < 0) iEnd = arrData.Length;
             arrBody = new byte[arrData.Length - iEnd];
             Array.Copy(arrData, iEnd, arrBody, 0, arrBody.Length);
-            return HTTPHeaders.oEncoding.GetString(arrData, 0, iEnd);
+            return CONFIG.oHeaderEncoding.GetString(arrData, 0, iEnd);
         }
 
         /// <summary>Authority of an absolute request path, else the Host header.</summary>
