@@ -4,6 +4,7 @@ using FiddlerOrchestra.Connection.Encryption;
 using FiddlerOrchestra.Connection.Handshake;
 using FiddlerOrchestra.Connection.Handshake.Performers;
 using FiddlerOrchestra.Connection.Handshake.PerformerBuilders;
+using FiddlerOrchestra.Connection.Transport;
 using FiddlerOrchestra.Protocol;
 using System;
 using System.Collections.Generic;
