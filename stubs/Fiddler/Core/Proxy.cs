@@ -191,6 +191,7 @@ namespace Fiddler
             int iColon = sConnectTo.LastIndexOf(':');
             oServer.Connect(sConnectTo.Substring(0, iColon), int.Parse(sConnectTo.Substring(iColon + 1)));
             oS.Timers.ServerConnected = DateTime.Now;
+            oS["x-EgressPort"] = ((IPEndPoint)oServer.Client.LocalEndPoint).Port.ToString();
             Pipe oPipe = new Pipe(oServer.GetStream());
             if (sGateway != null && !bGatewayDirect)
             {
