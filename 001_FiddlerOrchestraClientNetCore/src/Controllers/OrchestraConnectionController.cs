@@ -20,6 +20,7 @@ namespace FiddlerOrchestra.Client.NetCore.Controllers
             {
                 Ip = manager.ConnectionIp,
                 Port = manager.ConnectionPort,
+                FilterOrchestraTraffic = manager.FilterOrchestraTraffic,
                 Disabled = manager.ConnectionStatus == ConnectionStatus.Connected
             });
         }
