@@ -180,13 +180,13 @@ namespace FSE
             this.mnuMain = new MenuStrip();
 
             ToolStripMenuItem miFile = new ToolStripMenuItem("&File");
-            miFile.DropDownItems.Add(new ToolStripMenuItem("&Open...", null, this.miOpen_Click, Keys.Control | Keys.O));
-            miFile.DropDownItems.Add(new ToolStripMenuItem("&Save", null, delegate { SaveScript(false); }, Keys.Control | Keys.S));
+            miFile.DropDownItems.Add(new ToolStripMenuItem("&Open...", null, this.miOpen_Click));
+            miFile.DropDownItems.Add(new ToolStripMenuItem("&Save", null, delegate { SaveScript(false); }));
             miFile.DropDownItems.Add(new ToolStripMenuItem("Save &As...", null, delegate { SaveScript(true); }));
             miFile.DropDownItems.Add(new ToolStripSeparator());
             miFile.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, delegate { Close(); }));
             ToolStripMenuItem miHelp = new ToolStripMenuItem("&Help");
-            miHelp.DropDownItems.Add(new ToolStripMenuItem("Send &Feedback...", null, delegate { Utilities.LaunchHyperlink("https://feedback.example/fse"); }));
+            miHelp.DropDownItems.Add(new ToolStripMenuItem("Send &Feedback...", null, delegate { Utilities.LaunchHyperlink("http://localhost/redir/?id=fsefeedback"); }));
             this.mnuMain.Items.AddRange(new ToolStripItem[] { miFile, miHelp });
 
             this.txtScript.Dock = DockStyle.Fill;
