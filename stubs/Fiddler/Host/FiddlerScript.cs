@@ -61,11 +61,12 @@ namespace Fiddler
             FiddlerApplication.UI.sbpInfo.Text = "CustomRules.js was loaded at: " + DateTime.Now.ToString();
         }
 
-        /// <summary>Finds the first '}' without an opening brace, or else the last '{' left open; lines and columns are 1-based.</summary>
+        /// <summary>Finds the first '}' without an opening brace, or a '{' whose block ends at a '}' indented less than the
+        /// line that opened it, or else the last '{' left open; lines and columns are 1-based.</summary>
         internal static bool CheckBraces(string sScript, out string sError, out int iLine, out int iColumn)
         {
             Stack<int[]> stackOpen = new Stack<int[]>();
-            int iCurLine = 1, iCurColumn = 0;
+            int iCurLine = 1, iCurColumn = 0, iLineIndent = -1;
             char cQuote = '\0';
             bool bLineComment = false, bBlockComment = false;
             for (int ix = 0; ix < sScript.Length; ix++)
@@ -77,10 +78,12 @@ namespace Fiddler
                 {
                     iCurLine++;
                     iCurColumn = 0;
+                    iLineIndent = -1;
                     bLineComment = false;
                     cQuote = '\0';
                 }
-                else if (bLineComment) { }
+                else if (iLineIndent < 0 && !bBlockComment && cQuote == '\0' && !char.IsWhiteSpace(c)) iLineIndent = iCurColumn - 1;
+                if (c == '\n' || bLineComment) { }
                 else if (bBlockComment)
                 {
                     if (c == '*' && cNext == '/') { bBlockComment = false; ix++; iCurColumn++; }
@@ -93,7 +96,7 @@ namespace Fiddler
                 else if (c == '/' && cNext == '/') bLineComment = true;
                 else if (c == '/' && cNext == '*') { bBlockComment = true; ix++; iCurColumn++; }
                 else if (c == '"' || c == '\'') cQuote = c;
-                else if (c == '{') stackOpen.Push(new int[] { iCurLine, iCurColumn });
+                else if (c == '{') stackOpen.Push(new int[] { iCurLine, iCurColumn, iLineIndent });
                 else if (c == '}')
                 {
                     if (stackOpen.Count == 0)
@@ -103,7 +106,14 @@ namespace Fiddler
                         iColumn = iCurColumn;
                         return false;
                     }
-                    stackOpen.Pop();
+                    int[] arrOpen = stackOpen.Pop();
+                    if (iLineIndent == iCurColumn - 1 && iLineIndent < arrOpen[2])
+                    {
+                        sError = "Expected '}': the '{' here is never closed";
+                        iLine = arrOpen[0];
+                        iColumn = arrOpen[1];
+                        return false;
+                    }
                 }
             }
             if (stackOpen.Count > 0)
