@@ -46,9 +46,9 @@ namespace Fiddler
         {
             string sMessage = eX.Message + "\n\n" + eX.StackTrace;
             Console.Error.WriteLine(sTitle + ": " + sMessage);
-            if (null != UI && !isClosing)
+            if (null != UI && !isClosing && UI.IsHandleCreated)
             {
-                MessageBox.Show(UI, sMessage, sTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                UI.BeginInvoke(new MethodInvoker(delegate { MessageBox.Show(UI, sMessage, sTitle, MessageBoxButtons.OK, MessageBoxIcon.Error); }));
             }
         }
     }

@@ -48,6 +48,7 @@ namespace Fiddler
 
         internal void CompileRules(string sPath)
         {
+            if (!File.Exists(sPath)) return;
             if (BeforeRulesCompile != null) BeforeRulesCompile(sPath);
             string sError;
             int iLine, iColumn;
