@@ -49,6 +49,24 @@ namespace SyntaxView.Tests
             Assert.Same(oViewer.oCSSParser, ((ITextParsing)oViewer.synDoc.Source).Lexer);
         }
 
+        [Fact]
+        public void WordWrap_UncheckedIsKeptInThePrefForNewViewers()
+        {
+            SyntaxViewer oViewer = new SyntaxViewer();
+            ToolStripMenuItem miWordWrap = (ToolStripMenuItem)typeof(SyntaxViewer).GetField("miWordWrap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oViewer);
+            miWordWrap.Checked = true;
+            miWordWrap.Checked = false;
+            try
+            {
+                Assert.False(oViewer.synDoc.WordWrap);
+                Assert.False(new SyntaxViewer().synDoc.WordWrap);
+            }
+            finally
+            {
+                FiddlerApplication.Prefs.SetBoolPref("fiddler.inspectors.response.syntaxview.wordwrap", true);
+            }
+        }
+
         [Theory]
         [InlineData(null, Languages.Html)]
         [InlineData("application/xhtml+xml", Languages.Html)]

@@ -155,7 +155,9 @@ namespace Readability
             // '{' block, 'o' object literal, '(' or '[' group, 'c' the condition of if/for/while...
             Stack<char> stkOpen = new Stack<char>();
             Stack<int> stkTernary = new Stack<int>();
+            // Per open brace or bracket: the open "?" count, and (low bit) whether case lines are indented
             int iTernary = 0;
+            bool bInCase = false;
             char cClosed = ' ';
             bool bCase = false, bAfterComment = false;
             sbOut = new StringBuilder();
@@ -191,8 +193,13 @@ namespace Readability
                     case JSTokenTypes.String:
                     case JSTokenTypes.Regex:
                         bSpace |= bValueBefore || oPrev == JSTokenTypes.CloseParen || oPrev == JSTokenTypes.CloseBlock;
+                        if (t.Type == JSTokenTypes.Word && (v == "case" || (v == "default" && oNext != null && oNext.Value == ":")))
+                        {
+                            if (bInCase) iDepth--;
+                            bCase = true;
+                            bInCase = false;
+                        }
                         Write(v);
-                        if (v == "case" || (v == "default" && oNext != null && oNext.Value == ":")) bCase = true;
                         break;
                     case JSTokenTypes.OpenBlock:
                         bSpace |= oPrev != JSTokenTypes.OpenParen;
@@ -200,8 +207,9 @@ namespace Readability
                         bool bObject = oPrev == JSTokenTypes.OpenParen || oPrev == JSTokenTypes.Comma || oPrev == JSTokenTypes.None
                             || (oPrev == JSTokenTypes.Operator && sPrev != "=>") || sPrev == "return";
                         stkOpen.Push(bObject ? 'o' : '{');
-                        stkTernary.Push(iTernary);
+                        stkTernary.Push(iTernary * 2 + (bInCase ? 1 : 0));
                         iTernary = 0;
+                        bInCase = false;
                         iDepth++;
                         bNewLine = true;
                         break;
@@ -209,8 +217,10 @@ namespace Readability
                         if (cOpen == '{' || cOpen == 'o')
                         {
                             stkOpen.Pop();
+                            iDepth -= bInCase ? 2 : 1;
                             iTernary = stkTernary.Pop();
-                            iDepth--;
+                            bInCase = (iTernary & 1) == 1;
+                            iTernary /= 2;
                         }
                         if (oPrev == JSTokenTypes.OpenBlock && !bAfterComment) bNewLine = false;
                         else bNewLine = true;
@@ -224,14 +234,17 @@ namespace Readability
                         bSpace |= bCondition || Array.IndexOf(ExpressionWords, sPrev) >= 0;
                         Write(v);
                         stkOpen.Push(bCondition ? 'c' : v[0]);
-                        stkTernary.Push(iTernary);
+                        stkTernary.Push(iTernary * 2 + (bInCase ? 1 : 0));
                         iTernary = 0;
+                        bInCase = false;
                         break;
                     case JSTokenTypes.CloseParen:
                         if (cOpen == '(' || cOpen == '[' || cOpen == 'c')
                         {
                             cClosed = stkOpen.Pop();
                             iTernary = stkTernary.Pop();
+                            bInCase = (iTernary & 1) == 1;
+                            iTernary /= 2;
                         }
                         bSpace = false;
                         Write(v);
@@ -264,7 +277,8 @@ namespace Readability
                         {
                             bSpace = bCase = false;
                             Write(v);
-                            bNewLine = true;
+                            bNewLine = bInCase = true;
+                            iDepth++;
                         }
                         else if (v == ":" && iTernary == 0)
                         {
