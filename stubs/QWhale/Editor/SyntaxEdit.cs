@@ -469,6 +469,8 @@ namespace QWhale.Editor
 
         protected override void OnContextMenuStripChanged(EventArgs e)
         {
+            // Mono's text box shows its own default menu ahead of the strip, so it is removed.
+            Box.ContextMenu = null;
             Box.ContextMenuStrip = ContextMenuStrip;
             base.OnContextMenuStripChanged(e);
         }
