@@ -51,7 +51,6 @@ namespace FSE
             }
             CONFIG.OpenScriptFilename = CONFIG.SaveScriptFilename = sFile;
             txtScript.Modified = false;
-            CONFIG.bDirty = false;
         }
 
         /// <summary>
@@ -80,7 +79,6 @@ namespace FSE
                 return false;
             }
             txtScript.Modified = false;
-            CONFIG.bDirty = false;
             return true;
         }
 
