@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Fiddler
 {
-    public class HTTPHeaderItem
+    internal class HTTPHeaderItem
     {
         public string Name;
         public string Value;
@@ -14,7 +14,7 @@ namespace Fiddler
 
     public abstract class HTTPHeaders
     {
-        protected readonly List<HTTPHeaderItem> storage = new List<HTTPHeaderItem>();
+        private readonly List<HTTPHeaderItem> storage = new List<HTTPHeaderItem>();
 
         [CodeDescription("Protocol version, such as HTTP/1.1.")]
         public string HTTPVersion = "HTTP/1.1";
@@ -34,14 +34,12 @@ namespace Fiddler
             }
         }
 
-        [CodeDescription("Adds a header at the end.")]
-        public void Add(string sName, string sValue)
+        internal void Add(string sName, string sValue)
         {
             storage.Add(new HTTPHeaderItem { Name = sName, Value = sValue });
         }
 
-        [CodeDescription("Removes every header of that name.")]
-        public void Remove(string sName)
+        internal void Remove(string sName)
         {
             storage.RemoveAll(oItem => string.Equals(oItem.Name, sName, StringComparison.OrdinalIgnoreCase));
         }
@@ -108,11 +106,9 @@ namespace Fiddler
         [CodeDescription("Request method, such as GET.")]
         public string HTTPMethod = "GET";
 
-        [CodeDescription("Path and query as sent on the request line.")]
-        public string RequestPath = "/";
+        internal string RequestPath = "/";
 
-        [CodeDescription("Scheme of the request: http or https.")]
-        public string UriScheme = "http";
+        internal string UriScheme = "http";
 
         protected override bool ParseStartLine(string sLine)
         {
@@ -144,8 +140,7 @@ namespace Fiddler
         [CodeDescription("Status code, such as 200.")]
         public int HTTPResponseCode;
 
-        [CodeDescription("Status text, such as OK.")]
-        public string StatusDescription = string.Empty;
+        internal string StatusDescription = string.Empty;
 
         protected override bool ParseStartLine(string sLine)
         {

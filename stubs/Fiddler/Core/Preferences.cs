@@ -7,16 +7,12 @@ namespace Fiddler
 {
     public class PrefChangeEventArgs : EventArgs
     {
-        public PrefChangeEventArgs(string prefName, string valueString)
+        public PrefChangeEventArgs(string prefName)
         {
             PrefName = prefName;
-            ValueString = valueString;
         }
 
         public string PrefName { get; private set; }
-
-        /// <summary>The new value, or null when the pref was removed.</summary>
-        public string ValueString { get; private set; }
     }
 
     public class PreferenceBag
@@ -59,7 +55,7 @@ namespace Fiddler
             }
             foreach (var oWatcher in arrWatchers)
             {
-                if (sPrefName.StartsWith(oWatcher.Item1, StringComparison.OrdinalIgnoreCase)) oWatcher.Item2(this, new PrefChangeEventArgs(sPrefName, sValue));
+                if (sPrefName.StartsWith(oWatcher.Item1, StringComparison.OrdinalIgnoreCase)) oWatcher.Item2(this, new PrefChangeEventArgs(sPrefName));
             }
         }
 

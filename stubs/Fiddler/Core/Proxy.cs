@@ -68,7 +68,6 @@ namespace Fiddler
 
         private void ServeClient(TcpClient oClient)
         {
-            DateTime dtConnected = DateTime.Now;
             try
             {
                 using (oClient)
@@ -76,7 +75,7 @@ namespace Fiddler
                     ClientPipe oPipe = new ClientPipe { LocalPort = ((IPEndPoint)oClient.Client.LocalEndPoint).Port, Port = ((IPEndPoint)oClient.Client.RemoteEndPoint).Port };
                     Stream oStream = oClient.GetStream();
                     if (sHttpsHostname != null) oStream = SecureAsServer(oStream, sHttpsHostname);
-                    ServeRequests(new Pipe(oStream), oPipe, sHttpsHostname, sHttpsHostname != null, dtConnected);
+                    ServeRequests(new Pipe(oStream), oPipe, sHttpsHostname, sHttpsHostname != null);
                 }
             }
             catch (Exception)
@@ -96,7 +95,7 @@ namespace Fiddler
         }
 
         /// <summary>Serves a client connection's requests; sTargetHost is the tunnel's host, if any.</summary>
-        private void ServeRequests(Pipe oClientPipe, ClientPipe oPipe, string sTargetHost, bool bHttps, DateTime dtConnected)
+        private void ServeRequests(Pipe oClientPipe, ClientPipe oPipe, string sTargetHost, bool bHttps)
         {
             for (int iRequest = 0; ; iRequest++)
             {
@@ -104,10 +103,7 @@ namespace Fiddler
                 if (arrHeaders == null) return;
                 Session oS = new Session(oPipe);
                 oS._AssignID();
-                oS.Timers.ClientConnected = dtConnected;
                 oS.Timers.ClientBeginRequest = oClientPipe.dtFirstByte;
-                oS.Timers.FiddlerGotRequestHeaders = DateTime.Now;
-                oS.state = SessionStates.ReadingRequest;
                 HTTPRequestHeaders oHeaders = oS.oRequest.headers;
                 if (!oHeaders.AssignFromString(CONFIG.oHeaderEncoding.GetString(arrHeaders))) return;
                 if (bHttps) oHeaders.UriScheme = "https";
@@ -123,7 +119,6 @@ namespace Fiddler
                 oHeaders.RequestPath = oS.PathAndQuery;
                 if (!oHeaders.Exists("Host")) oHeaders["Host"] = oS.host;
                 oS.requestBodyBytes = oClientPipe.ReadBody(oHeaders, false);
-                oS.Timers.ClientDoneRequest = DateTime.Now;
                 FiddlerApplication.DoBeforeRequest(oS);
                 oS.Timers.FiddlerBeginRequest = DateTime.Now;
                 try
@@ -134,8 +129,6 @@ namespace Fiddler
                 {
                     Fail(oS, eX);
                 }
-                oS.state = SessionStates.SendingResponse;
-                oS.Timers.ClientBeginResponse = DateTime.Now;
                 oClientPipe.Write(oS.oResponse.headers.ToByteArray(true, true), oS.responseBodyBytes);
                 oS.Timers.ClientDoneResponse = DateTime.Now;
                 oS.state = SessionStates.Done;
@@ -157,14 +150,11 @@ namespace Fiddler
         /// <summary>Sends the session's request to its host (or the gateway) and reads the response into it.</summary>
         private void GetResponse(Session oS)
         {
-            oS.state = SessionStates.SendingRequest;
             bool bViaGateway = sGateway != null;
             using (TcpClient oServer = new TcpClient())
             {
                 Pipe oServerPipe = Connect(oServer, oS, bViaGateway && !oS.isHTTPS);
                 oServerPipe.Write(oS.oRequest.headers.ToByteArray(true, true, bViaGateway && !oS.isHTTPS), oS.requestBodyBytes);
-                oS.Timers.ServerGotRequest = DateTime.Now;
-                oS.state = SessionStates.ReadingResponse;
                 oServerPipe.oReads = oS.Timers.ServerReads;
                 HTTPResponseHeaders oHeaders = new HTTPResponseHeaders();
                 do
@@ -190,7 +180,6 @@ namespace Fiddler
             string sConnectTo = sGateway ?? sTarget;
             int iColon = sConnectTo.LastIndexOf(':');
             oServer.Connect(sConnectTo.Substring(0, iColon), int.Parse(sConnectTo.Substring(iColon + 1)));
-            oS.Timers.ServerConnected = DateTime.Now;
             oS["x-EgressPort"] = ((IPEndPoint)oServer.Client.LocalEndPoint).Port.ToString();
             Pipe oPipe = new Pipe(oServer.GetStream());
             if (sGateway != null && !bGatewayDirect)
@@ -208,7 +197,6 @@ namespace Fiddler
         private void Tunnel(Session oS, Pipe oClientPipe)
         {
             oS.isTunnel = true;
-            oS.Timers.ClientDoneRequest = DateTime.Now;
             FiddlerApplication.DoBeforeRequest(oS);
             oS.Timers.FiddlerBeginRequest = DateTime.Now;
             oS.oResponse.headers = new HTTPResponseHeaders();
@@ -219,7 +207,7 @@ namespace Fiddler
                 oS.state = SessionStates.Done;
                 FiddlerApplication.DoAfterSessionComplete(oS);
                 Stream oSsl = SecureAsServer(oClientPipe.oStream, oS.hostname);
-                ServeRequests(new Pipe(oSsl), oS.oRequest.pipeClient, oS.host, true, oS.Timers.ClientConnected);
+                ServeRequests(new Pipe(oSsl), oS.oRequest.pipeClient, oS.host, true);
                 return;
             }
             using (TcpClient oServer = new TcpClient())

@@ -18,12 +18,7 @@ namespace Fiddler
     public enum SessionStates
     {
         Created,
-        ReadingRequest,
-        SendingRequest,
-        ReadingResponse,
-        SendingResponse,
-        Done,
-        Aborted
+        Done
     }
 
     public class ClientPipe
@@ -56,8 +51,9 @@ namespace Fiddler
         private SessionStates stateSession;
         internal string sHost = string.Empty;
 
+        /// <summary>Numbering never restarts in this stand-in, so handlers are not kept.</summary>
         [CodeDescription("Raised before session numbering restarts.")]
-        public static event EventHandler BeforeSessionCounterReset;
+        public static event EventHandler BeforeSessionCounterReset { add { } remove { } }
 
         [CodeDescription("The request side: headers and client connection.")]
         public ClientChatter oRequest = new ClientChatter();
@@ -74,8 +70,7 @@ namespace Fiddler
         [CodeDescription("The response body bytes.")]
         public byte[] responseBodyBytes = new byte[0];
 
-        [CodeDescription("Bit flags of the session.")]
-        public SessionFlags BitFlags;
+        internal SessionFlags BitFlags;
 
         [CodeDescription("True for a session that came from a remote Orchestra client.")]
         public bool isReceivedByFiddlerOrchestra;
@@ -92,7 +87,7 @@ namespace Fiddler
             oRequest.headers = new HTTPRequestHeaders();
             oRequest.headers.AssignFromString(SplitHeaders(arrRequest, out requestBodyBytes));
             sHost = HostOf(oRequest.headers);
-            Timers.ClientBeginRequest = Timers.FiddlerBeginRequest = Timers.ClientDoneRequest = DateTime.Now;
+            Timers.ClientBeginRequest = Timers.FiddlerBeginRequest = DateTime.Now;
             _AssignID();
             if (arrResponse != null && arrResponse.Length > 0)
             {
@@ -108,7 +103,7 @@ namespace Fiddler
             oRequest.headers = oRequestHeaders;
             requestBodyBytes = arrRequestBody ?? new byte[0];
             sHost = HostOf(oRequestHeaders);
-            Timers.ClientBeginRequest = Timers.FiddlerBeginRequest = Timers.ClientDoneRequest = DateTime.Now;
+            Timers.ClientBeginRequest = Timers.FiddlerBeginRequest = DateTime.Now;
         }
 
         private static string SplitHeaders(byte[] arrData, out byte[] arrBody)
@@ -146,14 +141,6 @@ namespace Fiddler
             return id;
         }
 
-        [CodeDescription("Restarts session numbering at 1.")]
-        public static void ResetSessionCounter()
-        {
-            EventHandler oHandler = BeforeSessionCounterReset;
-            if (oHandler != null) oHandler(null, EventArgs.Empty);
-            Interlocked.Exchange(ref iLastId, 0);
-        }
-
         [CodeDescription("The session's number.")]
         public int id { get; private set; }
 
@@ -166,7 +153,7 @@ namespace Fiddler
                 stateSession = value;
                 if (value == SessionStates.Done && Timers.ClientDoneResponse.Ticks == 0)
                 {
-                    Timers.ServerBeginResponse = Timers.FiddlerGotResponseHeaders = Timers.ServerDoneResponse = Timers.ClientBeginResponse = Timers.ClientDoneResponse = DateTime.Now;
+                    Timers.ServerBeginResponse = Timers.FiddlerGotResponseHeaders = Timers.ServerDoneResponse = Timers.ClientDoneResponse = DateTime.Now;
                     if (responseBodyBytes != null && responseBodyBytes.Length > 0) Timers.ServerReads.AddRead(responseBodyBytes.Length);
                 }
             }
@@ -240,8 +227,7 @@ namespace Fiddler
             set { host = hostname + ":" + value; }
         }
 
-        [CodeDescription("True for a request sent over HTTPS.")]
-        public bool isHTTPS
+        internal bool isHTTPS
         {
             get { return oRequest.headers != null && oRequest.headers.UriScheme == "https"; }
         }
@@ -249,8 +235,7 @@ namespace Fiddler
         [CodeDescription("True for a CONNECT tunnel.")]
         public bool isTunnel { get; set; }
 
-        [CodeDescription("Path and query of the request.")]
-        public string PathAndQuery
+        internal string PathAndQuery
         {
             get
             {

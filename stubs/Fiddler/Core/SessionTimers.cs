@@ -7,17 +7,11 @@ namespace Fiddler
 {
     public class SessionTimers
     {
-        public DateTime ClientConnected;
         public DateTime ClientBeginRequest;
-        public DateTime FiddlerGotRequestHeaders;
-        public DateTime ClientDoneRequest;
-        public DateTime ServerConnected;
         public DateTime FiddlerBeginRequest;
-        public DateTime ServerGotRequest;
         public DateTime ServerBeginResponse;
         public DateTime FiddlerGotResponseHeaders;
         public DateTime ServerDoneResponse;
-        public DateTime ClientBeginResponse;
         public DateTime ClientDoneResponse;
 
         public NetTimestamps ServerReads = new NetTimestamps();
@@ -40,7 +34,7 @@ namespace Fiddler
             }
 
             /// <summary>Records a read of cbRead bytes that ended now.</summary>
-            public void AddRead(int cbRead)
+            internal void AddRead(int cbRead)
             {
                 lock (listReads) listReads.Add(new NetTimestamp { tsRead = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond, cbRead = cbRead });
             }
