@@ -59,15 +59,12 @@ namespace Fiddler
         byte[] body { get; set; }
     }
 
-    /// <summary>The host version an add-in assembly needs.</summary>
+    /// <summary>The host version an add-in assembly needs; this stand-in does not check it.</summary>
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class RequiredVersionAttribute : Attribute
     {
         public RequiredVersionAttribute(string sVersion)
         {
-            this.Version = sVersion;
         }
-
-        public string Version { get; private set; }
     }
 }
