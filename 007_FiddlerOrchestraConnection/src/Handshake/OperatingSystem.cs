@@ -7,7 +7,6 @@ namespace FiddlerOrchestra.Connection.Handshake
     {
         Windows,
         Linux,
-        MacOS,
-        Android
+        MacOS
     }
 }

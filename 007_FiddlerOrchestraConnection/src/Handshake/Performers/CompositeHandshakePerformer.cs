@@ -6,11 +6,11 @@ namespace FiddlerOrchestra.Connection.Handshake.Performers
     /// Runs the steps in order and stops at the first failure. A success carries the first step's
     /// result (the basic step's session id).
     /// </summary>
-    public class CompositeHandshakePerformer : IHandshakePerformer
+    internal class CompositeHandshakePerformer : IHandshakePerformer
     {
         private readonly IHandshakePerformer[] steps;
 
-        public CompositeHandshakePerformer(params IHandshakePerformer[] steps)
+        internal CompositeHandshakePerformer(params IHandshakePerformer[] steps)
         {
             this.steps = steps;
         }
