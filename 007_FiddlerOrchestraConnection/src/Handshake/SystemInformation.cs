@@ -32,14 +32,14 @@ namespace FiddlerOrchestra.Connection.Handshake
             return result;
         }
 
-        internal static ISystemInformation FromBytes(byte[] buffer, int index)
+        internal static ISystemInformation FromBytes(byte[] buffer)
         {
-            if (buffer.Length <= index)
+            if (buffer.Length == 0)
             {
                 return null;
             }
 
-            return new SystemInformation((OperatingSystem)buffer[index], Encoding.UTF8.GetString(buffer, index + 1, buffer.Length - index - 1));
+            return new SystemInformation((OperatingSystem)buffer[0], Encoding.UTF8.GetString(buffer, 1, buffer.Length - 1));
         }
     }
 }

@@ -6,13 +6,11 @@ using System.Threading.Tasks;
 namespace FiddlerOrchestra.Connection.Handshake.Performers
 {
     /// <summary>
-    /// The other half of BasicServerHandshakePerformer: takes the session id and the server's
-    /// system information, then sends its own.
+    /// The other half of BasicServerHandshakePerformer: takes the server's system information,
+    /// then sends its own.
     /// </summary>
     public class BasicClientHandshakePerformer : IHandshakePerformer
     {
-        private const int SessionIdSize = 16;
-
         private readonly ISystemInformation systemInformation;
 
         public BasicClientHandshakePerformer(ISystemInformation systemInformation = null)
@@ -23,20 +21,18 @@ namespace FiddlerOrchestra.Connection.Handshake.Performers
         public async Task<HandshakeResult> PerformHandshake(IConnection connection)
         {
             var message = await connection.ReceiveAsync().ConfigureAwait(false);
-            if (message == null || message.Length < SessionIdSize)
+            if (message == null)
             {
                 return HandshakeResult.CreateErrorResult();
             }
 
-            var sessionIdBytes = new byte[SessionIdSize];
-            Array.Copy(message, sessionIdBytes, SessionIdSize);
-            ((TcpConnection)connection).RemoteSystemInformation = SystemInformation.FromBytes(message, SessionIdSize);
+            ((TcpConnection)connection).RemoteSystemInformation = SystemInformation.FromBytes(message);
             if (!await connection.SendAsync(SystemInformation.ToBytes(this.systemInformation)).ConfigureAwait(false))
             {
                 return HandshakeResult.CreateErrorResult();
             }
 
-            return HandshakeResult.FromSussessfulResult(new Guid(sessionIdBytes), "System information exchanged");
+            return HandshakeResult.FromSussessfulResult(Guid.Empty, "System information exchanged");
         }
     }
 }

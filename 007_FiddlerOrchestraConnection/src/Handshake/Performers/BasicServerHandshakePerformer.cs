@@ -6,8 +6,7 @@ using System.Threading.Tasks;
 namespace FiddlerOrchestra.Connection.Handshake.Performers
 {
     /// <summary>
-    /// Sends [session id, 16 bytes][own system information], then takes the client's system
-    /// information as RemoteSystemInformation.
+    /// Sends its own system information, then takes the client's as RemoteSystemInformation.
     /// </summary>
     public class BasicServerHandshakePerformer : IHandshakePerformer
     {
@@ -20,13 +19,7 @@ namespace FiddlerOrchestra.Connection.Handshake.Performers
 
         public async Task<HandshakeResult> PerformHandshake(IConnection connection)
         {
-            var sessionId = Guid.NewGuid();
-            var sessionIdBytes = sessionId.ToByteArray();
-            var ownInformation = SystemInformation.ToBytes(this.systemInformation);
-            var message = new byte[sessionIdBytes.Length + ownInformation.Length];
-            Array.Copy(sessionIdBytes, message, sessionIdBytes.Length);
-            Array.Copy(ownInformation, 0, message, sessionIdBytes.Length, ownInformation.Length);
-            if (!await connection.SendAsync(message).ConfigureAwait(false))
+            if (!await connection.SendAsync(SystemInformation.ToBytes(this.systemInformation)).ConfigureAwait(false))
             {
                 return HandshakeResult.CreateErrorResult();
             }
@@ -37,8 +30,8 @@ namespace FiddlerOrchestra.Connection.Handshake.Performers
                 return HandshakeResult.CreateErrorResult();
             }
 
-            ((TcpConnection)connection).RemoteSystemInformation = SystemInformation.FromBytes(reply, 0);
-            return HandshakeResult.FromSussessfulResult(sessionId, "System information exchanged");
+            ((TcpConnection)connection).RemoteSystemInformation = SystemInformation.FromBytes(reply);
+            return HandshakeResult.FromSussessfulResult(Guid.Empty, "System information exchanged");
         }
     }
 }

@@ -3,8 +3,7 @@ using System.Threading.Tasks;
 namespace FiddlerOrchestra.Connection.Handshake.Performers
 {
     /// <summary>
-    /// Runs the steps in order and stops at the first failure. A success carries the first step's
-    /// result (the basic step's session id).
+    /// Runs the steps in order and stops at the first failure.
     /// </summary>
     internal class CompositeHandshakePerformer : IHandshakePerformer
     {
@@ -17,19 +16,17 @@ namespace FiddlerOrchestra.Connection.Handshake.Performers
 
         public async Task<HandshakeResult> PerformHandshake(IConnection connection)
         {
-            HandshakeResult firstResult = null;
+            var result = HandshakeResult.CreateErrorResult();
             foreach (var step in this.steps)
             {
-                var result = await step.PerformHandshake(connection).ConfigureAwait(false);
+                result = await step.PerformHandshake(connection).ConfigureAwait(false);
                 if (!result.HandshakeOk)
                 {
                     return result;
                 }
-
-                firstResult = firstResult ?? result;
             }
 
-            return firstResult ?? HandshakeResult.CreateErrorResult();
+            return result;
         }
     }
 }
