@@ -34,7 +34,8 @@ namespace Fiddler
             }
         }
 
-        internal void Add(string sName, string sValue)
+        [CodeDescription("Adds a header at the end.")]
+        public void Add(string sName, string sValue)
         {
             storage.Add(new HTTPHeaderItem { Name = sName, Value = sValue });
         }
