@@ -1,6 +1,7 @@
 // Stand-in for the host program's main window: session list on the left, view tabs on the right
 // (the Inspectors page first, then the add-ins' pages), QuickExec box and status bar at the bottom.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
@@ -99,7 +100,8 @@ namespace Fiddler
             return oList;
         }
 
-        private static TextBox AddTextPage(TabControl oTabs, string sTitle)
+        /// <summary>A multiline monospace text box that fills its parent.</summary>
+        private static TextBox MakeTextView()
         {
             TextBox txtView = new TextBox();
             txtView.Multiline = true;
@@ -107,6 +109,12 @@ namespace Fiddler
             txtView.ScrollBars = ScrollBars.Both;
             txtView.Font = new Font(FontFamily.GenericMonospace, 9f);
             txtView.Dock = DockStyle.Fill;
+            return txtView;
+        }
+
+        private static TextBox AddTextPage(TabControl oTabs, string sTitle)
+        {
+            TextBox txtView = MakeTextView();
             TabPage oPage = new TabPage(sTitle);
             oPage.Controls.Add(txtView);
             oTabs.TabPages.Add(oPage);
@@ -213,12 +221,7 @@ namespace Fiddler
             Form frmText = new Form();
             frmText.Text = sTitle;
             frmText.Size = new Size(700, 500);
-            TextBox txtView = new TextBox();
-            txtView.Multiline = true;
-            txtView.ScrollBars = ScrollBars.Both;
-            txtView.WordWrap = false;
-            txtView.Font = new Font(FontFamily.GenericMonospace, 9f);
-            txtView.Dock = DockStyle.Fill;
+            TextBox txtView = MakeTextView();
             txtView.Text = sText;
             frmText.Controls.Add(txtView);
             frmText.Show(FiddlerApplication.UI);
@@ -244,19 +247,19 @@ namespace Fiddler
         [CodeDescription("Returns every session in the session list.")]
         public Session[] GetAllSessions()
         {
-            List<Session> listSessions = new List<Session>();
-            foreach (ListViewItem oItem in lvSessions.Items)
-            {
-                listSessions.Add((Session)oItem.Tag);
-            }
-            return listSessions.ToArray();
+            return SessionsOf(lvSessions.Items);
         }
 
         [CodeDescription("Returns the selected sessions.")]
         public Session[] GetSelectedSessions()
         {
+            return SessionsOf(lvSessions.SelectedItems);
+        }
+
+        private static Session[] SessionsOf(IEnumerable oItems)
+        {
             List<Session> listSessions = new List<Session>();
-            foreach (ListViewItem oItem in lvSessions.SelectedItems)
+            foreach (ListViewItem oItem in oItems)
             {
                 listSessions.Add((Session)oItem.Tag);
             }
