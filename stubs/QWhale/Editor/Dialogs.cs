@@ -10,7 +10,6 @@ namespace QWhale.Editor.Dialogs
 {
     public enum EditorSettingsTab
     {
-        General,
         Appearance
     }
 
@@ -18,7 +17,7 @@ namespace QWhale.Editor.Dialogs
     {
         private readonly SyntaxEdit edit;
         private readonly TextBox txtFind = new TextBox(), txtReplace = new TextBox();
-        private readonly CheckBox cbxCase = new CheckBox(), cbxWord = new CheckBox(), cbxRegex = new CheckBox();
+        private readonly CheckBox cbxRegex = new CheckBox();
         private readonly Label lblStatus = new Label();
 
         internal SearchDialog(SyntaxEdit edit)
@@ -28,20 +27,16 @@ namespace QWhale.Editor.Dialogs
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MinimizeBox = MaximizeBox = ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new Size(400, 140);
+            ClientSize = new Size(400, 120);
             string sel = edit.Selection.SelectedText;
             if (sel.IndexOf('\n') < 0) txtFind.Text = sel;
             Add(new Label { Text = "Find what:" }, 8, 11, 80);
             Add(txtFind, 90, 8, 200);
             Add(new Label { Text = "Replace with:" }, 8, 39, 80);
             Add(txtReplace, 90, 36, 200);
-            cbxCase.Text = "Match &case";
-            cbxWord.Text = "Match &whole word";
             cbxRegex.Text = "Regular e&xpressions";
-            Add(cbxCase, 8, 64, 180);
-            Add(cbxWord, 8, 86, 180);
-            Add(cbxRegex, 8, 108, 180);
-            Add(lblStatus, 190, 112, 200);
+            Add(cbxRegex, 8, 64, 180);
+            Add(lblStatus, 8, 92, 280);
             Button btnFind = AddButton("&Find Next", 6, (s, e) => FindNext());
             AddButton("&Replace", 34, (s, e) => ReplaceOne());
             AddButton("Replace &All", 62, (s, e) => ReplaceAll());
@@ -55,8 +50,6 @@ namespace QWhale.Editor.Dialogs
             get
             {
                 return SearchOptions.ScopeFromCaret | SearchOptions.FindNext | SearchOptions.RestartAtTop
-                    | (cbxCase.Checked ? SearchOptions.CaseSensitive : 0)
-                    | (cbxWord.Checked ? SearchOptions.WholeWordsOnly : 0)
                     | (cbxRegex.Checked ? SearchOptions.RegularExpressions : 0);
             }
         }

@@ -337,17 +337,14 @@ namespace QWhale.Editor
 
         /// <summary>
         /// A caller's Regex is used as built when RegularExpressions is set; otherwise the text
-        /// (a pattern with RegularExpressions) is matched with the case and whole-word flags.
+        /// (a pattern with RegularExpressions) is matched ignoring case.
         /// </summary>
         internal static Regex MakeRegex(string s, SearchOptions options, Regex regex)
         {
             bool re = (options & SearchOptions.RegularExpressions) != 0;
             if (re && regex != null) return regex;
             if (String.IsNullOrEmpty(s)) return null;
-            string pattern = re ? s : Regex.Escape(s);
-            if ((options & SearchOptions.WholeWordsOnly) != 0) pattern = @"(?<!\w)(?:" + pattern + @")(?!\w)";
-            return new Regex(pattern, RegexOptions.Multiline
-                | ((options & SearchOptions.CaseSensitive) != 0 ? RegexOptions.None : RegexOptions.IgnoreCase));
+            return new Regex(re ? s : Regex.Escape(s), RegexOptions.Multiline | RegexOptions.IgnoreCase);
         }
 
         private static Match NextMatch(Regex r, string t, int from)

@@ -12,25 +12,23 @@ namespace QWhale.Editor.TextSource
     /// <summary>
     /// Search flags; the values agree with the callers' casts: 96 = RestartAtTop | ScopeFromCaret,
     /// 1088 = FindNext | ScopeFromCaret, 100 = RestartAtTop | ScopeFromCaret | RegularExpressions.
-    /// Without CaseSensitive the search ignores case.
+    /// The search ignores case.
     /// </summary>
     [Flags]
     public enum SearchOptions
     {
         None = 0,
-        CaseSensitive = 1,
-        WholeWordsOnly = 2,
         RegularExpressions = 4,
         RestartAtTop = 32,
         ScopeFromCaret = 64,
         FindNext = 1024
     }
 
+    /// <summary>The callers only add a bare value (262144) that brings the caret into view.</summary>
     [Flags]
     public enum NotifyState
     {
-        None = 0,
-        CARET = 1
+        None = 0
     }
 
     public interface IImport

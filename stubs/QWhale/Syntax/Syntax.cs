@@ -23,7 +23,6 @@ namespace QWhale.Syntax
 
     public class LexStyle
     {
-        public string Name { get; set; }
         public Color ForeColor { get; set; }
     }
 
@@ -35,7 +34,7 @@ namespace QWhale.Syntax
         public LexStyle FindLexStyle(string name)
         {
             LexStyle style;
-            if (!styles.TryGetValue(name, out style)) styles[name] = style = new LexStyle { Name = name };
+            if (!styles.TryGetValue(name, out style)) styles[name] = style = new LexStyle();
             return style;
         }
     }
@@ -63,25 +62,19 @@ namespace QWhale.Syntax.CodeCompletion
         void RegisterType(string name, Type type, bool global);
     }
 
+    /// <summary>The stand-in offers no code completion, so registrations are accepted and not kept.</summary>
     public class ReflectionRepository : IReflectionRepository
     {
-        public List<Assembly> Assemblies { get; } = new List<Assembly>();
-        public Dictionary<string, Type> Types { get; } = new Dictionary<string, Type>();
-
         public void RegisterDefaultAssemblies()
         {
-            RegisterAssembly(typeof(object).Assembly);
-            RegisterAssembly(typeof(Uri).Assembly);
         }
 
         public void RegisterAssembly(Assembly assembly)
         {
-            if (assembly != null && !Assemblies.Contains(assembly)) Assemblies.Add(assembly);
         }
 
         public void RegisterType(string name, Type type, bool global)
         {
-            Types[name] = type;
         }
     }
 }
