@@ -57,7 +57,7 @@ namespace Readability
                     i = SkipLiteral(sText, i, c);
                     oType = JSTokenTypes.String;
                 }
-                else if (c == '/' && StartsExpression(oLast))
+                else if (c == '/' && StartsExpression(oLast.Type, oLast.Value))
                 {
                     i = SkipLiteral(sText, i, '/');
                     while (i < sText.Length && Char.IsLetter(sText[i])) i++;
@@ -119,15 +119,15 @@ namespace Readability
 
         // True when the token ends nothing a value could follow: what comes next starts an
         // expression, so "/" opens a regular expression and "+"/"-" is unary.
-        private static bool StartsExpression(JSToken oPrev)
+        private static bool StartsExpression(JSTokenTypes oType, string sValue)
         {
-            switch (oPrev.Type)
+            switch (oType)
             {
-                case JSTokenTypes.Word: return Array.IndexOf(ExpressionWords, oPrev.Value) >= 0;
+                case JSTokenTypes.Word: return Array.IndexOf(ExpressionWords, sValue) >= 0;
                 case JSTokenTypes.String:
                 case JSTokenTypes.Regex:
                 case JSTokenTypes.CloseParen: return false;
-                case JSTokenTypes.Operator: return oPrev.Value != "++" && oPrev.Value != "--";
+                case JSTokenTypes.Operator: return sValue != "++" && sValue != "--";
             }
             return true;
         }
@@ -152,14 +152,13 @@ namespace Readability
         {
             List<bool> lstNewLine = new List<bool>();
             List<JSToken> lstTokens = Tokenize(sText, lstNewLine);
-            // '{' block, 'o' object literal, '(' or '[' group, 'c' the condition of if/for/while...
-            Stack<char> stkOpen = new Stack<char>();
-            Stack<int> stkTernary = new Stack<int>();
-            // Per open brace or bracket: the open "?" count, and (low bit) whether case lines are indented
+            // Per open brace or bracket: its kind ('{' block, 'o' object literal, '(' or '[' group,
+            // 'c' the condition of if/for/while...) and the enclosing open "?" count and case state.
+            Stack<(char Kind, int Ternary, bool InCase)> stkOpen = new Stack<(char, int, bool)>();
+            // Open "?" count; whether lines under a case label are indented; a case label is pending
             int iTernary = 0;
-            bool bInCase = false;
+            bool bInCase = false, bCase = false;
             char cClosed = ' ';
-            bool bCase = false, bAfterComment = false;
             sbOut = new StringBuilder();
             bNewLine = bSpace = false;
             iDepth = 0;
@@ -170,7 +169,7 @@ namespace Readability
                 JSToken oNext = (ix + 1 < lstTokens.Count) ? lstTokens[ix + 1] : null;
                 string v = t.Value, sPrev = t.PreviousValue;
                 JSTokenTypes oPrev = t.PreviousType;
-                char cOpen = (stkOpen.Count > 0) ? stkOpen.Peek() : ' ';
+                char cOpen = (stkOpen.Count > 0) ? stkOpen.Peek().Kind : ' ';
                 bool bValueBefore = oPrev == JSTokenTypes.Word || oPrev == JSTokenTypes.String || oPrev == JSTokenTypes.Regex;
 
                 // A line break in the source between two values ends a statement without ';'
@@ -206,8 +205,7 @@ namespace Readability
                         Write(v);
                         bool bObject = oPrev == JSTokenTypes.OpenParen || oPrev == JSTokenTypes.Comma || oPrev == JSTokenTypes.None
                             || (oPrev == JSTokenTypes.Operator && sPrev != "=>") || sPrev == "return";
-                        stkOpen.Push(bObject ? 'o' : '{');
-                        stkTernary.Push(iTernary * 2 + (bInCase ? 1 : 0));
+                        stkOpen.Push((bObject ? 'o' : '{', iTernary, bInCase));
                         iTernary = 0;
                         bInCase = false;
                         iDepth++;
@@ -216,14 +214,11 @@ namespace Readability
                     case JSTokenTypes.CloseBlock:
                         if (cOpen == '{' || cOpen == 'o')
                         {
-                            stkOpen.Pop();
                             iDepth -= bInCase ? 2 : 1;
-                            iTernary = stkTernary.Pop();
-                            bInCase = (iTernary & 1) == 1;
-                            iTernary /= 2;
+                            (_, iTernary, bInCase) = stkOpen.Pop();
                         }
-                        if (oPrev == JSTokenTypes.OpenBlock && !bAfterComment) bNewLine = false;
-                        else bNewLine = true;
+                        // An empty block stays "{}"
+                        bNewLine = ix == 0 || lstTokens[ix - 1].Type != JSTokenTypes.OpenBlock;
                         Write(v);
                         bNewLine = oNext != null && oNext.Type != JSTokenTypes.Semicolon && oNext.Type != JSTokenTypes.Comma
                             && oNext.Type != JSTokenTypes.CloseParen && oNext.Type != JSTokenTypes.Operator && oNext.Value != "("
@@ -233,19 +228,13 @@ namespace Readability
                         bool bCondition = Array.IndexOf(ConditionWords, sPrev) >= 0;
                         bSpace |= bCondition || Array.IndexOf(ExpressionWords, sPrev) >= 0;
                         Write(v);
-                        stkOpen.Push(bCondition ? 'c' : v[0]);
-                        stkTernary.Push(iTernary * 2 + (bInCase ? 1 : 0));
+                        stkOpen.Push((bCondition ? 'c' : v[0], iTernary, bInCase));
                         iTernary = 0;
                         bInCase = false;
                         break;
                     case JSTokenTypes.CloseParen:
                         if (cOpen == '(' || cOpen == '[' || cOpen == 'c')
-                        {
-                            cClosed = stkOpen.Pop();
-                            iTernary = stkTernary.Pop();
-                            bInCase = (iTernary & 1) == 1;
-                            iTernary /= 2;
-                        }
+                            (cClosed, iTernary, bInCase) = stkOpen.Pop();
                         bSpace = false;
                         Write(v);
                         break;
@@ -262,7 +251,7 @@ namespace Readability
                             bSpace = false;
                             Write(v);
                         }
-                        else if (v == "!" || v == "~" || v == "..." || ((v == "++" || v == "--" || v == "+" || v == "-") && StartsExpression(new JSToken { Value = sPrev, Type = oPrev })))
+                        else if (v == "!" || v == "~" || v == "..." || ((v == "++" || v == "--" || v == "+" || v == "-") && StartsExpression(oPrev, sPrev)))
                         {
                             // Prefix operators stay against their operand
                             bSpace |= bValueBefore;
@@ -297,7 +286,6 @@ namespace Readability
                         }
                         break;
                 }
-                bAfterComment = t.Type == JSTokenTypes.Comment || t.Type == JSTokenTypes.LineComment;
             }
             return sbOut.ToString().TrimEnd();
         }
