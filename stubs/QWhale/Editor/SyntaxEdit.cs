@@ -439,7 +439,9 @@ namespace QWhale.Editor
 
         private void BoxTextChanged(object sender, EventArgs e)
         {
-            if (!loading && source != null && source.Record(Box.Text)) Modified = true;
+            // While loading or replacing, the source text is not yet the box's; the caller checks the caret after.
+            if (loading || source == null) return;
+            if (source.Record(Box.Text)) Modified = true;
             CheckCaret();
         }
 
