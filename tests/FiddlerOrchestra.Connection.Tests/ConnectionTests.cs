@@ -4,7 +4,9 @@ using FiddlerOrchestra.Connection.Handshake;
 using FiddlerOrchestra.Connection.Handshake.PerformerBuilders;
 using FiddlerOrchestra.Connection.Transport;
 using FiddlerOrchestra.Protocol;
+using FiddlerOrchestra.Utilities;
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -99,6 +101,31 @@ namespace FiddlerOrchestra.Connection.Tests
             Assert.False(await client.SendAsync(new byte[] { 1 }));
             Assert.Null(await server.ReceiveAsync());
             await acceptor.TryStopAsync();
+        }
+
+        [Fact]
+        public async Task ClientRefusesADeviceIdOfferWithoutItsOwnChallenge()
+        {
+            // Server frames replayed from another connection decrypt under the key, but the device
+            // id they offer is already in use.
+            var key = KeyGeneratorFactory.Instance.GetAesGcmKeyGenerator().GenerateKey();
+            var replayer = EncryptionEngineFactory.Instance.CreateServerAesGcmEngine(new byte[8]);
+            replayer.KeyBytes = key;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var accepting = listener.AcceptTcpClientAsync();
+            var clientEngine = EncryptionEngineFactory.Instance.CreateClientAesGcmEngine(key);
+            var connecting = ConnectionFactory.Instance.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, clientEngine,
+                HandshakePerformerBuilder.Instance.BuildClientHandshakePerformer(null).WithAesGcmEncryptionHandshake(clientEngine).WithProtocolVersionHandshake().Build());
+            using (var socket = await accepting)
+            {
+                var frames = new byte[0].PrependWithArrayLength().Concat(replayer.Encrypt(new byte[8 + 32]).PrependWithArrayLength())
+                    .Concat(replayer.Encrypt(ArrayUtilities.GetBytes(1)).PrependWithArrayLength()).ToArray();
+                await socket.GetStream().WriteAsync(frames, 0, frames.Length);
+                Assert.Equal(ConnectionStatus.HandshakeFailed, (await connecting).Status);
+            }
+
+            listener.Stop();
         }
 
         [Fact]

@@ -21,22 +21,22 @@ namespace FiddlerOrchestra.Connection.Handshake.Performers
 
         public async Task<HandshakeResult> PerformHandshake(IConnection connection)
         {
-            var offer = await connection.ReceiveAsync().ConfigureAwait(false);
-            if (offer == null || offer.Length != AesGcmEncryptionEngine.DeviceIdSize + AesGcmServerHandshakePerformer.ChallengeSize)
-            {
-                return HandshakeResult.CreateErrorResult();
-            }
-
-            this.encryptionEngine.DeviceId = offer.Take(AesGcmEncryptionEngine.DeviceIdSize).ToArray();
-            ((TcpConnection)connection).ActiveEngine = this.encryptionEngine;
             var challenge = AesGcmServerHandshakePerformer.CreateChallenge();
-            if (!await connection.SendAsync(offer.Skip(AesGcmEncryptionEngine.DeviceIdSize).Concat(challenge).ToArray()).ConfigureAwait(false))
+            if (!await connection.SendAsync(challenge).ConfigureAwait(false))
             {
                 return HandshakeResult.CreateErrorResult();
             }
 
-            var answer = await connection.ReceiveAsync().ConfigureAwait(false);
-            if (answer == null || !answer.SequenceEqual(challenge))
+            ((TcpConnection)connection).ActiveEngine = this.encryptionEngine;
+            var offer = await connection.ReceiveAsync().ConfigureAwait(false);
+            const int idSize = AesGcmEncryptionEngine.DeviceIdSize, challengeSize = AesGcmServerHandshakePerformer.ChallengeSize;
+            if (offer == null || offer.Length != idSize + 2 * challengeSize || !offer.Skip(idSize).Take(challengeSize).SequenceEqual(challenge))
+            {
+                return HandshakeResult.CreateErrorResult();
+            }
+
+            this.encryptionEngine.DeviceId = offer.Take(idSize).ToArray();
+            if (!await connection.SendAsync(offer.Skip(idSize + challengeSize).ToArray()).ConfigureAwait(false))
             {
                 return HandshakeResult.CreateErrorResult();
             }

@@ -8,10 +8,12 @@ using System.Threading.Tasks;
 namespace FiddlerOrchestra.Connection.Handshake.Performers
 {
     /// <summary>
-    /// Sends in clear [client device id, 8 bytes][server challenge, 16 bytes]; from then on the
-    /// connection is encrypted with its engine. The client must answer with the server challenge
-    /// followed by its own challenge, which the server sends back. A wrong key fails the decryption
-    /// on the first encrypted frame, so neither side gets past this step.
+    /// Takes the client's challenge (16 bytes, in clear); from then on the connection is encrypted
+    /// with its engine. Sends [client device id, 8 bytes][client challenge][server challenge, 16
+    /// bytes], and the client must answer with the server challenge. The client takes its device id
+    /// only from a frame that decrypts under the key and carries its own fresh challenge, so nobody
+    /// on the way can hand it an id that is already in use. A wrong key fails the decryption on the
+    /// first encrypted frame, so neither side gets past this step.
     /// </summary>
     public class AesGcmServerHandshakePerformer : IHandshakePerformer
     {
@@ -26,17 +28,22 @@ namespace FiddlerOrchestra.Connection.Handshake.Performers
 
         public async Task<HandshakeResult> PerformHandshake(IConnection connection)
         {
-            var tcpConnection = (TcpConnection)connection;
-            var challenge = CreateChallenge();
-            if (!await connection.SendAsync(this.deviceIdGenerator.GenerateId().Concat(challenge).ToArray()).ConfigureAwait(false))
+            var clientChallenge = await connection.ReceiveAsync().ConfigureAwait(false);
+            if (clientChallenge == null || clientChallenge.Length != ChallengeSize)
             {
                 return HandshakeResult.CreateErrorResult();
             }
 
+            var tcpConnection = (TcpConnection)connection;
             tcpConnection.ActiveEngine = tcpConnection.Engine;
+            var challenge = CreateChallenge();
+            if (!await connection.SendAsync(this.deviceIdGenerator.GenerateId().Concat(clientChallenge).Concat(challenge).ToArray()).ConfigureAwait(false))
+            {
+                return HandshakeResult.CreateErrorResult();
+            }
+
             var answer = await connection.ReceiveAsync().ConfigureAwait(false);
-            if (answer == null || answer.Length != 2 * ChallengeSize || !answer.Take(ChallengeSize).SequenceEqual(challenge)
-                || !await connection.SendAsync(answer.Skip(ChallengeSize).ToArray()).ConfigureAwait(false))
+            if (answer == null || !answer.SequenceEqual(challenge))
             {
                 return HandshakeResult.CreateErrorResult();
             }
