@@ -28,9 +28,9 @@ namespace FiddlerOrchestra.Client.NetCore.Services.FiddlerProxyManager
         {
             lock (proxies)
             {
-                // A global proxy that still listens is kept; otherwise any listening endpoint takes
-                // its place, or none is left.
-                if (!(FiddlerApplication.oProxy?.IsListening ?? false))
+                // A global proxy that is still added and listening is kept; otherwise any listening
+                // endpoint takes its place, or none is left.
+                if (!proxies.Contains(FiddlerApplication.oProxy) || !FiddlerApplication.oProxy.IsListening)
                 {
                     FiddlerApplication.oProxy = proxies.FirstOrDefault(proxy => proxy.IsListening);
                 }
