@@ -1,7 +1,7 @@
 namespace FiddlerOrchestra.Client.NetCore.Services.FiddlerSessionStateEventHandlers
 {
-    using System;
     using System.Collections.Generic;
+    using System.Linq;
     using ConnectionManagers;
     using Fiddler;
     using Microsoft.AspNetCore.Hosting.Server;
@@ -9,35 +9,25 @@ namespace FiddlerOrchestra.Client.NetCore.Services.FiddlerSessionStateEventHandl
 
     /// <summary>
     /// Hooks the send chains to the engine's events once, when created; the filter of the
-    /// console's own traffic is in the chain only while the connection asks for it.
+    /// console's own traffic holds its addresses only while the connection asks for it.
     /// </summary>
     internal class FiddlerSessionStateEventSubscriber
     {
         public FiddlerSessionStateEventSubscriber(IClientConnectionManager clientConnectionManager, IServer server)
         {
-            IEnumerable<string> serverAddresses = server.Features.Get<IServerAddressesFeature>()?.Addresses ?? new string[0];
+            // Enumerated anew for every session, so the flag is read live.
+            IEnumerable<string> filteredServerAddresses = (server.Features.Get<IServerAddressesFeature>()?.Addresses ?? new string[0])
+                .Where(address => clientConnectionManager.FilterOrchestraTraffic);
 
-            FiddlerSessionStateEventHandler filteredBeforeRequest = Build(serverAddresses, builder => builder.AddBeforeRequestSender(clientConnectionManager));
-            FiddlerSessionStateEventHandler beforeRequest = Build(null, builder => builder.AddBeforeRequestSender(clientConnectionManager));
-            FiddlerSessionStateEventHandler filteredAfterSessionComplete = Build(serverAddresses, builder => builder.AddAfterSessionCompleteSender(clientConnectionManager));
-            FiddlerSessionStateEventHandler afterSessionComplete = Build(null, builder => builder.AddAfterSessionCompleteSender(clientConnectionManager));
+            var beforeRequest = new SessionStateEventHandlerBuilder();
+            beforeRequest.AddOrchestraTrafficFilterFor(filteredServerAddresses);
+            beforeRequest.AddBeforeRequestSender(clientConnectionManager);
+            FiddlerApplication.BeforeRequest += beforeRequest.Build().Handle;
 
-            FiddlerApplication.BeforeRequest += session =>
-                (clientConnectionManager.FilterOrchestraTraffic ? filteredBeforeRequest : beforeRequest).Handle(session);
-            FiddlerApplication.AfterSessionComplete += session =>
-                (clientConnectionManager.FilterOrchestraTraffic ? filteredAfterSessionComplete : afterSessionComplete).Handle(session);
-        }
-
-        private static FiddlerSessionStateEventHandler Build(IEnumerable<string> filteredServerAddresses, Action<SessionStateEventHandlerBuilder> addSender)
-        {
-            var builder = new SessionStateEventHandlerBuilder();
-            if (filteredServerAddresses != null)
-            {
-                builder.AddOrchestraTrafficFilterFor(filteredServerAddresses);
-            }
-
-            addSender(builder);
-            return builder.Build();
+            var afterSessionComplete = new SessionStateEventHandlerBuilder();
+            afterSessionComplete.AddOrchestraTrafficFilterFor(filteredServerAddresses);
+            afterSessionComplete.AddAfterSessionCompleteSender(clientConnectionManager);
+            FiddlerApplication.AfterSessionComplete += afterSessionComplete.Build().Handle;
         }
     }
 }
