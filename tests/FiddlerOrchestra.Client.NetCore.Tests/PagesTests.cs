@@ -10,14 +10,10 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
     using System.Threading.Tasks;
     using Connection;
     using Connection.Encryption;
-    using Connection.Handshake;
-    using Connection.Handshake.PerformerBuilders;
-    using Connection.Transport;
     using Microsoft.AspNetCore;
     using Microsoft.AspNetCore.Hosting;
     using Microsoft.AspNetCore.Mvc.Testing;
     using Xunit;
-    using OperatingSystem = Connection.Handshake.OperatingSystem;
 
     /// <summary>
     /// Drives the console's pages in-process through the real Startup; the form posts are the ones the
@@ -38,15 +34,6 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
             client = console.CreateClient();
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private async Task<string> Post(string path, params (string, string)[] fields)
         {
             var form = new List<KeyValuePair<string, string>>();
@@ -62,7 +49,7 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
         [Fact]
         public async Task ProxyStartsAndStopsThroughTheSessionRequest()
         {
-            int port = FreePort();
+            ushort port = ServicesTests.FreePort();
             string page = await Post("/Proxy/Start", ("ListenPort", port.ToString()), ("AllowRemoteClients", "false"));
             Assert.Contains($"Proxy: listening on port {port};", page);
             using (var probe = new TcpClient())
@@ -82,7 +69,7 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
         [Fact]
         public async Task HttpReverseProxyStartsAndStops()
         {
-            int port = FreePort();
+            ushort port = ServicesTests.FreePort();
             string page = await Post("/HttpReverseProxy/Start", ("ListenPort", port.ToString()), ("HostPort", "8080"));
             Assert.Contains($"HTTP reverse proxy: listening on port {port} as reverse proxy for port 8080;", page);
 
@@ -94,7 +81,7 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
         public async Task HttpsReverseProxyStartsWithARootCertificateAndStops()
         {
             await Post("/HttpsCertificate/Create");
-            int port = FreePort();
+            ushort port = ServicesTests.FreePort();
             string page = await Post("/HttpsReverseProxy/Start", ("ListenPort", port.ToString()), ("HostName", "localhost"), ("HostPort", "8443"));
             Assert.Contains($"HTTPS reverse proxy: listening on port {port} as localhost:8443;", page);
 
@@ -144,26 +131,15 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
         [Fact]
         public async Task ConnectWithAWrongKeyShowsTheError()
         {
-            int port = FreePort();
+            ushort port = ServicesTests.FreePort();
             IKeyGenerator keys = KeyGeneratorFactory.Instance.GetAesGcmKeyGenerator();
-            var deviceIds = new DeviceIds();
-            IAesGcmEncryptionEngine engine = EncryptionEngineFactory.Instance.CreateServerAesGcmEngine(deviceIds.GenerateId());
-            engine.KeyBytes = keys.GenerateKey();
-            IConnectionAcceptor controller = ConnectionFactory.Instance.CreateAcceptor(port, engine, HandshakePerformerBuilder.Instance
-                .BuildServerHandshakePerformer(new SystemInformation(OperatingSystem.Linux, "controller"))
-                .WithAesGcmEncryptionHandshake(deviceIds).WithProtocolVersionHandshake().Build());
-            Assert.True(controller.Start().IsSuccessful);
+            IConnectionAcceptor controller = ServicesTests.StartController(port, keys.GenerateKey());
             _ = controller.AcceptAsync();
 
             string page = await Post("/OrchestraConnection/Connect", ("Ip", "127.0.0.1"), ("Port", port.ToString()), ("PrivateKey", Convert.ToBase64String(keys.GenerateKey())));
             await controller.TryStopAsync();
             Assert.Contains("Error: ", page);
             Assert.DoesNotContain("Orchestra: connected;", page);
-        }
-
-        private class DeviceIds : IDeviceIdGenerator
-        {
-            public byte[] GenerateId() => new byte[] { 1, 2, 3, 4, 0, 0, 0, 1 };
         }
 
         [Theory]

@@ -82,68 +82,36 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
             Assert.False(reverseProxy.IsListening);
         }
 
-        [Fact]
-        public async Task SendChain_DeliversCapturedRequestAndResponse()
-        {
-            byte[][] messages = await BrowseWhileConnected(async (client, consolePort, targetPort) =>
-                await client.GetStringAsync($"http://127.0.0.1:{targetPort}/sent"));
-
-            Assert.Equal(MessageType.Request, FiddlerOrchestraProtocol.Instance.GetMessageType(messages[0]));
-            Assert.Contains("/sent", Encoding.ASCII.GetString(FiddlerOrchestraProtocol.Instance.UnpackRequest(messages[0]).Item2));
-            Assert.Equal(MessageType.Response, FiddlerOrchestraProtocol.Instance.GetMessageType(messages[1]));
-            Assert.Equal("captured", Encoding.UTF8.GetString(FiddlerOrchestraProtocol.Instance.UnpackResponse(messages[1]).Item3));
-        }
-
-        [Fact]
-        public async Task TrafficFilter_DropsTheConsolesOwnAddress()
-        {
-            byte[][] messages = await BrowseWhileConnected(async (client, consolePort, targetPort) =>
-            {
-                await client.GetAsync($"http://localhost:{consolePort}/");
-                await client.GetStringAsync($"http://127.0.0.1:{targetPort}/after");
-            });
-
-            string firstRequestHeaders = Encoding.ASCII.GetString(FiddlerOrchestraProtocol.Instance.UnpackRequest(messages[0]).Item2);
-            Assert.Contains("/after", firstRequestHeaders);
-        }
-
         /// <summary>
-        /// Starts the console and its proxy, connected (with the traffic filter) to a loopback
-        /// controller, browses through the proxy and returns the first two messages the controller
-        /// receives.
+        /// Connected with the traffic filter to a loopback controller, browses the console's own
+        /// page and then a target through the proxy: the first two messages the controller
+        /// receives are the target session's request and response.
         /// </summary>
-        private static async Task<byte[][]> BrowseWhileConnected(Func<HttpClient, ushort, ushort, Task> browse)
+        [Fact]
+        public async Task SendChain_SkipsTheConsolesOwnAddress_AndDeliversRequestAndResponse()
         {
             ushort consolePort = FreePort(), controllerPort = FreePort(), proxyPort = FreePort(), targetPort = FreePort();
             using HttpListener target = StartTarget(targetPort, "captured");
             using IWebHost console = WebHost.CreateDefaultBuilder().UseStartup<Startup>().UseUrls($"http://localhost:{consolePort}").Build();
             console.Start();
 
-            var deviceIdGenerator = new FixedDeviceIdGenerator();
-            var encryptionEngine = EncryptionEngineFactory.Instance.CreateServerAesGcmEngine(deviceIdGenerator.GenerateId());
-            encryptionEngine.KeyBytes = KeyGeneratorFactory.Instance.GetAesGcmKeyGenerator().GenerateKey();
-            var handshakePerformer = HandshakePerformerBuilder.Instance
-                .BuildServerHandshakePerformer(new SystemInformation(OperatingSystem.Linux, "controller"))
-                .WithAesGcmEncryptionHandshake(deviceIdGenerator)
-                .WithProtocolVersionHandshake()
-                .Build();
-            IConnectionAcceptor acceptor = ConnectionFactory.Instance.CreateAcceptor(controllerPort, encryptionEngine, handshakePerformer);
-            Assert.True(acceptor.Start().IsSuccessful);
+            byte[] key = KeyGeneratorFactory.Instance.GetAesGcmKeyGenerator().GenerateKey();
+            IConnectionAcceptor acceptor = StartController(controllerPort, key);
             Task<IConnection> accepted = acceptor.AcceptAsync();
 
             var connectionManager = console.Services.GetRequiredService<IClientConnectionManager>();
             var proxyService = console.Services.GetRequiredService<IProxyService>();
-            connectionManager.Connect("127.0.0.1", controllerPort, Convert.ToBase64String(encryptionEngine.KeyBytes), true);
+            connectionManager.Connect("127.0.0.1", controllerPort, Convert.ToBase64String(key), true);
             IConnection controller = await accepted;
             proxyService.Start(proxyPort, false, false, null);
+            byte[] request, response;
             try
             {
-                await browse(CreateClient(proxyPort), consolePort, targetPort);
-                return new[]
-                {
-                    await controller.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10)),
-                    await controller.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10))
-                };
+                HttpClient client = CreateClient(proxyPort);
+                await client.GetAsync($"http://localhost:{consolePort}/");
+                await client.GetStringAsync($"http://127.0.0.1:{targetPort}/after");
+                request = await controller.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+                response = await controller.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
             }
             finally
             {
@@ -151,6 +119,29 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
                 connectionManager.Disconnect();
                 await acceptor.TryStopAsync();
             }
+
+            Assert.Equal(MessageType.Request, FiddlerOrchestraProtocol.Instance.GetMessageType(request));
+            Assert.Contains("/after", Encoding.ASCII.GetString(FiddlerOrchestraProtocol.Instance.UnpackRequest(request).Item2));
+            Assert.Equal(MessageType.Response, FiddlerOrchestraProtocol.Instance.GetMessageType(response));
+            Assert.Equal("captured", Encoding.UTF8.GetString(FiddlerOrchestraProtocol.Instance.UnpackResponse(response).Item3));
+        }
+
+        /// <summary>
+        /// A loopback controller (the server side of the connection) listening with the given key.
+        /// </summary>
+        internal static IConnectionAcceptor StartController(ushort port, byte[] key)
+        {
+            var deviceIdGenerator = new FixedDeviceIdGenerator();
+            var encryptionEngine = EncryptionEngineFactory.Instance.CreateServerAesGcmEngine(deviceIdGenerator.GenerateId());
+            encryptionEngine.KeyBytes = key;
+            var handshakePerformer = HandshakePerformerBuilder.Instance
+                .BuildServerHandshakePerformer(new SystemInformation(OperatingSystem.Linux, "controller"))
+                .WithAesGcmEncryptionHandshake(deviceIdGenerator)
+                .WithProtocolVersionHandshake()
+                .Build();
+            IConnectionAcceptor acceptor = ConnectionFactory.Instance.CreateAcceptor(port, encryptionEngine, handshakePerformer);
+            Assert.True(acceptor.Start().IsSuccessful);
+            return acceptor;
         }
 
         private static IServiceProvider CreateServices()
@@ -165,7 +156,7 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
             return new HttpClient(new HttpClientHandler { Proxy = new WebProxy($"http://127.0.0.1:{proxyPort}"), UseProxy = true });
         }
 
-        private static ushort FreePort()
+        internal static ushort FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
