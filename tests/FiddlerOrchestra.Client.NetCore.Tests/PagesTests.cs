@@ -3,6 +3,7 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Linq;
     using System.Net;
     using System.Net.Http;
     using System.Net.Sockets;
@@ -34,16 +35,14 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
             client = console.CreateClient();
         }
 
+        private Task<HttpResponseMessage> Send(string path, params (string Key, string Value)[] fields)
+        {
+            return client.PostAsync(path, new FormUrlEncodedContent(fields.Select(field => new KeyValuePair<string, string>(field.Key, field.Value))));
+        }
+
         private async Task<string> Post(string path, params (string, string)[] fields)
         {
-            var form = new List<KeyValuePair<string, string>>();
-            foreach ((string key, string value) in fields)
-            {
-                form.Add(new KeyValuePair<string, string>(key, value));
-            }
-
-            HttpResponseMessage response = await client.PostAsync(path, new FormUrlEncodedContent(form));
-            return await response.Content.ReadAsStringAsync();
+            return await (await Send(path, fields)).Content.ReadAsStringAsync();
         }
 
         [Fact]
@@ -119,11 +118,7 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
 
         private async Task<byte[]> Download(string password)
         {
-            HttpResponseMessage response = await client.PostAsync("/HttpsCertificate/Download", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["Pkcs12DownloadRequestModel.Password"] = password,
-                ["Pkcs12DownloadRequestModel.Alias"] = "root"
-            }));
+            HttpResponseMessage response = await Send("/HttpsCertificate/Download", ("Pkcs12DownloadRequestModel.Password", password), ("Pkcs12DownloadRequestModel.Alias", "root"));
             Assert.Equal("application/x-pkcs12", response.Content.Headers.ContentType.MediaType);
             return await response.Content.ReadAsByteArrayAsync();
         }
