@@ -11,13 +11,18 @@ namespace FiddlerOrchestra.Connection.Encryption
 
         public byte[] GenerateKey()
         {
-            var key = new byte[KeySize];
+            return RandomBytes(KeySize);
+        }
+
+        internal static byte[] RandomBytes(int count)
+        {
+            var bytes = new byte[count];
             using (var random = RandomNumberGenerator.Create())
             {
-                random.GetBytes(key);
+                random.GetBytes(bytes);
             }
 
-            return key;
+            return bytes;
         }
     }
 }

@@ -2,7 +2,6 @@ using FiddlerOrchestra.Connection.Encryption;
 using FiddlerOrchestra.Connection.Transport;
 using System;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 
 namespace FiddlerOrchestra.Connection.Handshake.Performers
@@ -53,13 +52,7 @@ namespace FiddlerOrchestra.Connection.Handshake.Performers
 
         internal static byte[] CreateChallenge()
         {
-            var challenge = new byte[ChallengeSize];
-            using (var random = RandomNumberGenerator.Create())
-            {
-                random.GetBytes(challenge);
-            }
-
-            return challenge;
+            return AesGcmKeyGenerator.RandomBytes(ChallengeSize);
         }
     }
 }
