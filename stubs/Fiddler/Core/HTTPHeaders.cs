@@ -27,10 +27,15 @@ namespace Fiddler
         [CodeDescription("Value of the named header; empty when there is none.")]
         public string this[string sHeaderName]
         {
-            get { return Find(sHeaderName) == null ? string.Empty : Find(sHeaderName).Value; }
+            get
+            {
+                HTTPHeaderItem oItem = Find(sHeaderName);
+                return oItem == null ? string.Empty : oItem.Value;
+            }
             set
             {
-                if (Find(sHeaderName) == null) Add(sHeaderName, value); else Find(sHeaderName).Value = value;
+                HTTPHeaderItem oItem = Find(sHeaderName);
+                if (oItem == null) Add(sHeaderName, value); else oItem.Value = value;
             }
         }
 
