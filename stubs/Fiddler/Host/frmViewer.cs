@@ -121,19 +121,14 @@ namespace Fiddler
             return txtView;
         }
 
-        /// <summary>Gives a loaded inspector a tab on the request side or the response side, in GetOrder order.</summary>
+        /// <summary>Gives a loaded inspector the next tab on the request side or the response side, after the host's own Raw
+        /// page; Main adds the inspectors in GetOrder order.</summary>
         internal void AddInspector(Inspector2 oInspector)
         {
             TabControl oTabs = (oInspector is IRequestInspector2) ? tabsRequest : tabsResponse;
             TabPage oPage = new TabPage();
             oInspector.AddToTab(oPage);
-            int iIndex = 0;
-            foreach (Inspector2 oOther in listInspectors)
-            {
-                if ((oOther is IRequestInspector2) == (oInspector is IRequestInspector2) && oOther.GetOrder() <= oInspector.GetOrder()) iIndex++;
-            }
-            // The host's own Raw page stays first.
-            oTabs.TabPages.Insert(iIndex + 1, oPage);
+            oTabs.TabPages.Add(oPage);
             listInspectors.Add(oInspector);
             dictInspectorPages[oInspector] = oPage;
         }
