@@ -6,7 +6,9 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
     using System.Linq;
     using System.Net;
     using System.Net.Http;
+    using System.Net.Security;
     using System.Net.Sockets;
+    using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
     using System.Threading.Tasks;
     using Connection;
@@ -104,16 +106,40 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
             Assert.True(root.HasPrivateKey);
         }
 
+        /// <summary>
+        /// Uploads a root made just now, so its start is later than a day ago, and checks that the
+        /// HTTPS reverse proxy then serves a certificate that this root signed.
+        /// </summary>
         [Fact]
-        public async Task UploadLoadsAPkcs12FileFromThisMachine()
+        public async Task UploadLoadsAPkcs12FileFromThisMachine_AndItsRootSignsHostCertificates()
         {
-            await Post("/HttpsCertificate/Create");
+            using RSA key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=Uploaded Test Root", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
+            using X509Certificate2 root = request.CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(30));
             string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, await Download("secret"));
+            File.WriteAllBytes(path, root.Export(X509ContentType.Pkcs12, "secret"));
 
-            string page = await Post("/HttpsCertificate/Upload", ("Pkcs12UploadRequestModel.Filepath", path), ("Pkcs12UploadRequestModel.Password", "secret"), ("Pkcs12UploadRequestModel.Alias", "root"));
+            string page = await Post("/HttpsCertificate/Upload", ("Pkcs12UploadRequestModel.Filepath", path), ("Pkcs12UploadRequestModel.Password", "secret"), ("Pkcs12UploadRequestModel.Alias", ""));
             File.Delete(path);
             Assert.Contains("Success: The HTTPS root certificate has been loaded.", page);
+
+            ushort port = ServicesTests.FreePort();
+            await Post("/HttpsReverseProxy/Start", ("ListenPort", port.ToString()), ("HostName", "localhost"), ("HostPort", "8443"));
+            try
+            {
+                using var tcp = new TcpClient();
+                await tcp.ConnectAsync(IPAddress.Loopback, port);
+                X509Certificate served = null;
+                using var tls = new SslStream(tcp.GetStream(), false, (sender, certificate, chain, errors) => (served = certificate) != null);
+                await tls.AuthenticateAsClientAsync("localhost");
+                Assert.Equal(root.Subject, served.Issuer);
+            }
+            finally
+            {
+                await Post("/HttpsReverseProxy/Stop");
+            }
         }
 
         private async Task<byte[]> Download(string password)

@@ -89,9 +89,11 @@ namespace Fiddler
                     oRequest.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(oRoot, true, false));
                     byte[] arrSerial = RandomNumberGenerator.GetBytes(16);
                     arrSerial[0] &= 0x7F;
+                    DateTimeOffset dtStart = DateTimeOffset.UtcNow.AddDays(-1);
+                    if (dtStart < oRoot.NotBefore) dtStart = oRoot.NotBefore;
                     DateTimeOffset dtEnd = DateTimeOffset.UtcNow.AddYears(1);
                     if (dtEnd > oRoot.NotAfter) dtEnd = oRoot.NotAfter;
-                    using (X509Certificate2 oPublic = oRequest.Create(oRoot, DateTimeOffset.UtcNow.AddDays(-1), dtEnd, arrSerial))
+                    using (X509Certificate2 oPublic = oRequest.Create(oRoot, dtStart, dtEnd, arrSerial))
                     {
                         oCert = oPublic.CopyWithPrivateKey(oKey);
                     }
