@@ -49,7 +49,9 @@ namespace FSE
             {
                 txtScript.Source.LoadStream(oFS, Encoding.UTF8);
             }
-            CONFIG.OpenScriptFilename = CONFIG.SaveScriptFilename = sFile;
+            CONFIG.OpenScriptFilename = sFile;
+            // The default script is never overwritten; its edits are saved as the user's script.
+            CONFIG.SaveScriptFilename = sFile == CONFIG.GetPath("defaultscript") ? CONFIG.GetPath("userscript") : sFile;
             txtScript.Modified = false;
         }
 
@@ -72,6 +74,7 @@ namespace FSE
             try
             {
                 File.WriteAllText(CONFIG.SaveScriptFilename, txtScript.Text, new UTF8Encoding(true));
+                CONFIG.OpenScriptFilename = CONFIG.SaveScriptFilename;
             }
             catch (Exception eX)
             {
