@@ -67,6 +67,34 @@ namespace SyntaxView.Tests
             }
         }
 
+        [Fact]
+        public void UndoAndRedoOfAFormat_InTheFocusedEditor_RestoreEachText()
+        {
+            SyntaxViewer oViewer = ViewerOf(Show("application/javascript", Encoding.UTF8.GetBytes("function a(b){if(b){return 1}else{return 0}}")));
+            using (Form oForm = new Form())
+            {
+                oForm.Controls.Add(oViewer);
+                oForm.Show();
+                // Mono's text box only moves its caret, where it threw on Redo, while it has the focus.
+                oViewer.synDoc.Focus();
+                string sMinified = oViewer.synDoc.Text;
+                Click(oViewer, "miFormatScript");
+                string sFormatted = oViewer.synDoc.Text;
+                Assert.NotEqual(sMinified, sFormatted);
+                Click(oViewer, "miUndo");
+                Assert.Equal(sMinified, oViewer.synDoc.Text);
+                Click(oViewer, "miRedo");
+                Assert.Equal(sFormatted, oViewer.synDoc.Text);
+            }
+        }
+
+        // Calls a menu item's click handler, as its menu only enables Undo and Redo when it opens.
+        private static void Click(SyntaxViewer oViewer, string sMenuItem)
+        {
+            typeof(SyntaxViewer).GetMethod(sMenuItem + "_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(oViewer, new object[] { null, System.EventArgs.Empty });
+            Application.DoEvents();
+        }
+
         [Theory]
         [InlineData(null, Languages.Html)]
         [InlineData("application/xhtml+xml", Languages.Html)]

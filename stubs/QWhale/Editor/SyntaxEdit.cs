@@ -413,8 +413,10 @@ namespace QWhale.Editor
             loading = true;
             try
             {
-                Box.Select(pos, length);
-                Box.SelectedText = insert;
+                // Mono's text box throws when it replaces a selection, or when the text is set while a selection
+                // is kept, so the caret goes to the start and then the whole text is set.
+                Box.Select(0, 0);
+                Box.Text = source.text.Remove(pos, length).Insert(pos, insert);
                 source.text = Box.Text;
                 Box.Select(pos + insert.Length, 0);
             }
