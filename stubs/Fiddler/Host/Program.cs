@@ -17,6 +17,8 @@ namespace Fiddler
         private static void Main()
         {
             Application.EnableVisualStyles();
+            // An add-in's control that throws on the UI thread is reported; the host keeps running.
+            Application.ThreadException += delegate(object sender, System.Threading.ThreadExceptionEventArgs e) { FiddlerApplication.ReportException(e.Exception, "Unhandled exception"); };
             frmViewer oViewer = new frmViewer();
             FiddlerApplication.UI = oViewer;
             FiddlerApplication.scriptRules = new FiddlerScript();
