@@ -244,7 +244,7 @@ namespace QWhale.Editor
         public override string Text
         {
             get { return Box.Text; }
-            set { Box.Text = value ?? String.Empty; }
+            set { SetBoxText(value ?? String.Empty); }
         }
 
         /// <summary>A new source is shown as loaded: unmodified, caret at the top.</summary>
@@ -399,7 +399,7 @@ namespace QWhale.Editor
             loading = true;
             try
             {
-                Box.Text = source.text;
+                SetBoxText(source.text);
                 source.text = Box.Text;
                 Box.Select(0, 0);
             }
@@ -413,10 +413,8 @@ namespace QWhale.Editor
             loading = true;
             try
             {
-                // Mono's text box throws when it replaces a selection, or when the text is set while a selection
-                // is kept, so the caret goes to the start and then the whole text is set.
-                Box.Select(0, 0);
-                Box.Text = source.text.Remove(pos, length).Insert(pos, insert);
+                // Mono's text box throws when it replaces a selection, so the whole text is set.
+                SetBoxText(source.text.Remove(pos, length).Insert(pos, insert));
                 source.text = Box.Text;
                 Box.Select(pos + insert.Length, 0);
             }
@@ -424,6 +422,13 @@ namespace QWhale.Editor
             Box.ScrollToCaret();
             Modified = true;
             CheckCaret();
+        }
+
+        // Mono's text box throws when its text is set while a selection is kept, so the caret goes to the start first.
+        private void SetBoxText(string value)
+        {
+            Box.Select(0, 0);
+            Box.Text = value;
         }
 
         internal void CheckCaret()
