@@ -66,6 +66,14 @@ namespace FiddlerOrchestra.Client.NetCore.Tests
             try
             {
                 Assert.Equal("from the host port", await new HttpClient().GetStringAsync($"http://127.0.0.1:{listenPort}/"));
+
+                // The endpoint, the only one running and so the engine's global proxy, stops
+                // without Stop; a new start opens on the port it is given.
+                Fiddler.FiddlerApplication.Shutdown();
+                listenPort = FreePort();
+                reverseProxy.Start(listenPort, hostPort, false);
+                Assert.Equal(listenPort, reverseProxy.ListenPort);
+                Assert.Equal("from the host port", await new HttpClient().GetStringAsync($"http://127.0.0.1:{listenPort}/"));
             }
             finally
             {

@@ -46,8 +46,12 @@ namespace FiddlerOrchestra.Client.NetCore.Services.ProxyServices
 
             AllowRemoteClients = allowRemoteClients;
 
-            // Drops any endpoint left from an earlier start that has stopped listening.
+            // Drops any endpoint left from an earlier start that has stopped listening, and its
+            // handler, which is subscribed again below; cleared so that CreateProxy reads the
+            // port just stored, not the old endpoint's.
+            FiddlerApplication.BeforeRequest -= OnBeforeRequest;
             proxy?.Dispose();
+            proxy = null;
             proxy = CreateProxy();
 
             fiddlerProxyManager.Add(proxy);
