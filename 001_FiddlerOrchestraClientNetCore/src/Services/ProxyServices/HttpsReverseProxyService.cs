@@ -37,8 +37,10 @@ namespace FiddlerOrchestra.Client.NetCore.Services.ProxyServices
 
         public void Start(ushort listenPort, string hostName, ushort hostPort, bool allowRemoteClients)
         {
-            // Set before the base Start so CreateProxy sees the new hostname; an invalid name
-            // throws before any state changes.
+            // Checked first so a refused start keeps the hostname of the running endpoint; set
+            // before the base Start so CreateProxy sees the new hostname; an invalid name throws
+            // before any state changes.
+            EnsureValidStateForStart();
             HostName = hostName;
             Start(listenPort, hostPort, allowRemoteClients);
         }
