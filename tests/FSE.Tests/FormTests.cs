@@ -25,6 +25,8 @@ namespace FSE.Tests
                 Assert.DoesNotContain(arrNodes, n => n.Text == "Placeholder");
                 Assert.Contains(arrNodes, n => n.ToolTipText.Length > 0);
             });
+            RegistryState.Run(ConfigTests.InstallerKey, false, k =>
+                Assert.Contains("InstallPath", Assert.Throws<InvalidOperationException>(() => ClassExplorer.CalcTreeView(new TreeNode("Session"), "Fiddler.Session")).Message));
         }
 
         [Fact]

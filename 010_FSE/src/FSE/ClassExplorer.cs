@@ -22,8 +22,8 @@ namespace FSE
             // showing stale members.
             oClassRoot.Nodes.Clear();
             // The assembly is loaded from the path found in the registry. When the install path is
-            // not set, GetPath returns null.
-            Assembly a = Assembly.LoadFrom(CONFIG.GetPath("fiddler"));
+            // not set, GetPath returns null, and the caller shows this exception's message.
+            Assembly a = Assembly.LoadFrom(CONFIG.GetPath("fiddler") ?? throw new InvalidOperationException("The install path (InstallPath) is not set in the registry's installer settings."));
             // The description attribute type is needed to filter members. Without it, nothing can
             // be listed.
             Type tyHackMatch = a.GetType("Fiddler.CodeDescription");
