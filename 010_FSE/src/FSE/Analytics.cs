@@ -2,12 +2,12 @@ using EQATEC.Analytics.Monitor;
 
 namespace FSE
 {
-    internal class Analytics
+    internal class AnalyticsMonitor
     {
         const string ProductId = "YOUR_PRODUCT_ID";
 
-        private static Analytics instance;
-        private Analytics()
+        private static AnalyticsMonitor instance;
+        private AnalyticsMonitor()
         {
             // The settings come only from ProductId.
             var settings = GetSettings();
@@ -22,7 +22,7 @@ namespace FSE
                 // build a monitor; only the last one assigned stays in the instance.
                 if (instance == null) 
                 {
-                    instance = new Analytics(); 
+                    instance = new AnalyticsMonitor(); 
                 }
                 return instance.Monitor;
             }
