@@ -346,6 +346,8 @@ namespace Timeline
                 // Sizing the picture box to the image lets the panel scroll over charts larger
                 // than the view.
                 oView.pbChart.Size = new Size(iImageWidth, iImageHeight);
+                // The previous chart is released as the new one replaces it.
+                oView.pbChart.Image?.Dispose();
                 oView.pbChart.Image = oBmp;
             }
             catch (Exception eX)
@@ -447,6 +449,7 @@ namespace Timeline
                 if (iLeftSendingEnd > 0)
                 gDst.DrawLine(p3, iLeftSendingEnd, top + 20, iLeftSendingEnd, top);
                 gDst.DrawLine(p4, iLeftRecEndX, top + 20, iLeftRecEndX, top);
+                myPen.Dispose(); p3.Dispose(); p4.Dispose();
 
                 // Draw data recieved
                 SessionTimers.NetTimestamps.NetTimestamp[] ndlTimes;
@@ -497,6 +500,7 @@ namespace Timeline
             // With listEntries null, MouseMove returns at once and the draw path clears the chart.
             listEntries = null;
             oHoverEntry = null;
+            oView.pbChart.Image?.Dispose();
             oView.pbChart.Image = null;
             oView.sbpURI.Text = oView.sbpMIME.Text = oView.sbpSentSize.Text = oView.sbpRecSize.Text = String.Empty;
         }
@@ -630,6 +634,8 @@ namespace Timeline
                 gDst.DrawLine(bLightBackground ? p2: myPen, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, top + 8), new Point((int)leftStart, top + 8));
                 // The extra pixel keeps zero-length transfers visible.
                 gDst.FillRectangle(transferBrush, (float)leftStart, top + 4, 1 + leftFinish - leftStart, 9);
+                // A hatched brush is made per entry; the solid ones are shared and stay.
+                if (transferBrush is HatchBrush) transferBrush.Dispose();
 
                 if (leftResponding > 0)
                     gDst.DrawLine(Pens.Black, leftResponding, top + 1, leftResponding, top + 15);
@@ -677,6 +683,7 @@ namespace Timeline
             }
 
             gDst.Dispose();
+            myPen.Dispose(); p2.Dispose(); fmtRight.Dispose();
             return bmpOut;
         }
 
@@ -792,6 +799,7 @@ namespace Timeline
                     // listEntries.
                     oSess.oDisplayRect = new Rectangle((int)leftStart, rcRow.Top, 1 + (int)(leftFinish - leftStart), rcRow.Height);
                     gDst.FillRectangle(transferBrush, (float)leftStart, top + 4, 1 + leftFinish - leftStart, 9);
+                    if (transferBrush is HatchBrush) transferBrush.Dispose();
                     if (leftResponding > 0)
                         gDst.DrawLine(Pens.Black, leftResponding, top + 1, leftResponding, top + 15);
                     if (oSess.bWasClosed)
@@ -816,6 +824,7 @@ namespace Timeline
             }
 
             gDst.Dispose();
+            myPen.Dispose(); p2.Dispose(); fmtRight.Dispose();
             return bmpOut;
         }
 
@@ -927,6 +936,7 @@ namespace Timeline
                     gDst.DrawLine(bLightBackground ? p2 : myPen, new Point(MAGICS.URIWidth + MAGICS.LeftMarginWidth, top + 8), new Point((int)leftStart, top + 8));
                     oSess.oDisplayRect = new Rectangle((int)leftStart, rcRow.Top, 1 + (int)(leftFinish - leftStart), rcRow.Height);
                     gDst.FillRectangle(transferBrush, (float)leftStart, top + 4, 1 + leftFinish - leftStart, 9);
+                    if (transferBrush is HatchBrush) transferBrush.Dispose();
                     if (leftResponding > 0)
                         gDst.DrawLine(Pens.Black, leftResponding, top + 1, leftResponding, top + 15);
                     if (oSess.bWasClosed)
@@ -952,6 +962,7 @@ namespace Timeline
             }
 
             gDst.Dispose();
+            myPen.Dispose(); p2.Dispose(); fmtRight.Dispose();
             return bmpOut;
         }
 
@@ -1029,6 +1040,8 @@ namespace Timeline
                 Bitmap bmpTemp = DrawWaterfall((iWidth<1), (latestResponse.Ticks - earliestRequest.Ticks) / TimeSpan.TicksPerMillisecond, 
                     ref iWidth, out iHeight);
                 
+                // Null when the bitmap could not be made; DrawWaterfall has shown why.
+                if (bmpTemp == null) return true;
                 bmpTemp.Save(argPieces[2], ImageFormat.Png);
                 bmpTemp.Dispose();
                 FiddlerApplication.UI.sbpInfo.Text = "Saved chart to " + argPieces[2];
@@ -1058,6 +1071,7 @@ namespace Timeline
                 iWidth = int.Parse(argPieces[1]);
                 Bitmap bmpTemp = DrawWaterfall((iWidth<1), (latestResponse.Ticks - earliestRequest.Ticks) / TimeSpan.TicksPerMillisecond, 
                     ref iWidth, out iHeight);
+                if (bmpTemp == null) return true;
                 bmpTemp.Save(argPieces[2], ImageFormat.Png);
                 bmpTemp.Dispose();
 

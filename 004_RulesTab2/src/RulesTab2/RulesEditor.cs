@@ -51,7 +51,8 @@ namespace RulesTab2
         {
             try
             {
-                System.IO.FileStream oFS = new System.IO.FileStream(sFilename, FileMode.Open, FileAccess.Read);
+                // Disposed on leaving the try, also when loading throws before the Close below.
+                using System.IO.FileStream oFS = new System.IO.FileStream(sFilename, FileMode.Open, FileAccess.Read);
                 this.txtScript.Source = new TextSource();
                 ((TextSource)txtScript.Source).Lexer = parserJSNet;
                 txtScript.Source.LoadStream(oFS, Encoding.UTF8);

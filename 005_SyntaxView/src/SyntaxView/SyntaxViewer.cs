@@ -353,7 +353,7 @@ namespace SyntaxView
             miUndo.Enabled = synDoc.Source.CanUndo();
             miRedo.Enabled = synDoc.Source.CanRedo();
             // Formatting and Find are offered only when the document has text.
-            miFormatScript.Enabled = miFormatXML.Enabled = miFind.Enabled = (synDoc.Text.Length > 0);
+            miFormatScript.Enabled = miFormatCSS.Enabled = miFormatXML.Enabled = miFind.Enabled = (synDoc.Text.Length > 0);
         }
 
         private void miOptions_Click(object sender, System.EventArgs e)

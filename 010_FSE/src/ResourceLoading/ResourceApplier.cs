@@ -54,7 +54,8 @@ namespace ResourceLoading
                         return;
                     }
 
-                    ResourceSet rs = new ResourceSet(s);
+                    // Disposing the set closes the resource stream it reads.
+                    using ResourceSet rs = new ResourceSet(s);
                     IDictionaryEnumerator ie = rs.GetEnumerator();
                     // A key copy lets later steps test whether a list entry exists before asking
                     // the manager for it.
