@@ -1,4 +1,4 @@
-// 002's compiled pages, found through the same assembly attributes the Razor SDK writes for Views/.
+// The compiled pages in Pages/, found through the same assembly attributes the Razor SDK writes for Views/.
 // /Pages/_ViewStart.cshtml gives the pages the layout at /Pages/_Layout.cshtml, whose own Layout
 // line names the site layout at /Views/Shared/_Layout.cshtml.
 using FiddlerOrchestra.Client.NetCore.Pages;
