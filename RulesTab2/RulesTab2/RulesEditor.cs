@@ -131,7 +131,7 @@ namespace RulesTab2
 			{
 				txtSearchFor.BackColor = 
 					this.txtScript.Find(txtSearchFor.Text, 
-					(SearchOptions)96) ? Color.LightGreen : Color.Red;
+					SearchOptions.RestartAtTop | SearchOptions.ScopeFromCaret) ? Color.LightGreen : Color.Red;
 			}
 			else
 			{
@@ -162,7 +162,7 @@ namespace RulesTab2
 					break;
 				case Keys.Enter:
 				case Keys.F3:
-					this.txtScript.Find(txtSearchFor.Text, (SearchOptions)1088);
+					this.txtScript.Find(txtSearchFor.Text, SearchOptions.ScopeFromCaret | SearchOptions.FindNext);
 					e.Handled = true;
                     e.SuppressKeyPress = true;
 					break;
@@ -179,9 +179,9 @@ namespace RulesTab2
 		{
 			// The signature pattern comes from the helper for the current script language, not
 			// from a fixed regex.
-			Regex OnBeforeRequestFinder = ScriptHelperFactory.Instance.GetHelper(FiddlerApplication.scriptRules.Language).ComposeRegexMatchingSignatureOf(methodName);
+			Regex oSignatureFinder = ScriptHelperFactory.Instance.GetHelper(FiddlerApplication.scriptRules.Language).ComposeRegexMatchingSignatureOf(methodName);
 			
-			if (txtScript.Find(" ", (SearchOptions)100, OnBeforeRequestFinder))
+			if (txtScript.Find(" ", SearchOptions.RegularExpressions | SearchOptions.RestartAtTop | SearchOptions.ScopeFromCaret, oSignatureFinder))
 			{ // For some reason, the QW textbox doesn't move the cursor to the found text; just gives it focus.
                 txtScript.Source.State |= (QWhale.Editor.TextSource.NotifyState)262144;
 			}

@@ -10,9 +10,7 @@ using QWhale.Syntax.Lexer;
 namespace QWhale.Editor.TextSource
 {
     /// <summary>
-    /// Search flags; the values agree with the callers' casts: 96 = RestartAtTop | ScopeFromCaret,
-    /// 1088 = FindNext | ScopeFromCaret, 100 = RestartAtTop | ScopeFromCaret | RegularExpressions.
-    /// The search ignores case.
+    /// Search flags. The search ignores case.
     /// </summary>
     [Flags]
     public enum SearchOptions
