@@ -132,7 +132,7 @@ namespace SyntaxView
                     return 80;
             }
             // Zero means this tab claims no preference for any other type.
-            return 00;
+            return 0;
         }
 
         public override int GetOrder()

@@ -459,16 +459,16 @@ namespace SyntaxView
                     String sSearchFor = txtSearchFor.Text;
                     // FindNext without RestartAtTop makes Enter or F3 move on to the next match
                     // after the caret instead of repeating the current one.
-                    SearchOptions f2 = QWhale.Editor.TextSource.SearchOptions.FindNext | QWhale.Editor.TextSource.SearchOptions.ScopeFromCaret;
+                    SearchOptions filter = QWhale.Editor.TextSource.SearchOptions.FindNext | QWhale.Editor.TextSource.SearchOptions.ScopeFromCaret;
 
                     if (sSearchFor.StartsWith("REGEX:", StringComparison.OrdinalIgnoreCase))
                     {
                         sSearchFor = sSearchFor.Substring(6);
-                        f2 |= SearchOptions.RegularExpressions;
+                        filter |= SearchOptions.RegularExpressions;
                         try
                         {
                             Regex oRegEx = new Regex(sSearchFor, RegexOptions.Multiline | RegexOptions.ExplicitCapture);
-                            synDoc.Find(sSearchFor, f2, oRegEx);
+                            synDoc.Find(sSearchFor, filter, oRegEx);
                         }
                         catch (Exception)
                         {
@@ -476,7 +476,7 @@ namespace SyntaxView
                     }
                     else
                     {
-                        synDoc.Find(sSearchFor, f2);
+                        synDoc.Find(sSearchFor, filter);
                     }
 
                     // Suppressing the key press stops Enter or F3 from also reaching the text box
