@@ -101,7 +101,7 @@ namespace FiddlerOrchestra.Client.NetCore.Services.ProxyServices
                 return;
             }
 
-            session.port = (int) HostPort;
+            session.port = HostPort;
         }
     }
 }
