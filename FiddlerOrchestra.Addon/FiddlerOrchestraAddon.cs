@@ -85,9 +85,7 @@ namespace FiddlerOrchestra.Addon
         {
             get
             {
-                uint newCurrentId = currentId;
-                currentId++;
-                return newCurrentId;
+                return currentId++;
             }
         }
     }

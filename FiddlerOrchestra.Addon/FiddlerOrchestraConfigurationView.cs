@@ -632,8 +632,7 @@ namespace FiddlerOrchestra.Addon
 
         private void UpdatePrivateKeyInUi()
         {
-            var privateKey = Convert.ToBase64String(encryptionEngine.KeyBytes);
-            TbPrivateKey.Text = privateKey;
+            TbPrivateKey.Text = Convert.ToBase64String(encryptionEngine.KeyBytes);
         }
 
         private void TbPrivateKey_KeyDown(object sender, KeyEventArgs e)
