@@ -26,8 +26,8 @@ namespace FSE
             Assembly a = Assembly.LoadFrom(CONFIG.GetPath("fiddler") ?? throw new InvalidOperationException("The install path (InstallPath) is not set in the registry's installer settings."));
             // The description attribute type is needed to filter members. Without it, nothing can
             // be listed.
-            Type tyHackMatch = a.GetType("Fiddler.CodeDescription");
-            if (null == tyHackMatch)
+            Type tyCodeDescription = a.GetType("Fiddler.CodeDescription");
+            if (null == tyCodeDescription)
             {
                 MessageBox.Show("CodeDescription Type not found.  Are you running the latest version of Fiddler?", "Type Missing");
                 return;
@@ -49,7 +49,7 @@ namespace FSE
                 tnField.ForeColor = System.Drawing.Color.Green; //#FF008000
                 // Only fields carrying the description attribute are listed; undescribed fields
                 // are dropped.
-                object[] arrAttributes = fi.GetCustomAttributes(tyHackMatch, false);
+                object[] arrAttributes = fi.GetCustomAttributes(tyCodeDescription, false);
                 if (arrAttributes.Length != 0)
                 {
                     // The description is read through reflection on the attribute's own type,
@@ -79,7 +79,7 @@ namespace FSE
             {
                 TreeNode tnField = new TreeNode(pi.Name + ":" + pi.PropertyType.ToString());
                 tnField.ForeColor = System.Drawing.Color.Blue;
-                Attribute attr = Attribute.GetCustomAttribute(pi, tyHackMatch);
+                Attribute attr = Attribute.GetCustomAttribute(pi, tyCodeDescription);
                 if (null == attr)
                 {
                     sDescription = String.Empty;
@@ -102,7 +102,7 @@ namespace FSE
             lstSorter.Clear();
             foreach (EventInfo ei in tyClass.GetEvents())
             {
-                Attribute attr = Attribute.GetCustomAttribute(ei, tyHackMatch);
+                Attribute attr = Attribute.GetCustomAttribute(ei, tyCodeDescription);
                 if (null != attr)
                 {
                     sDescription = (String)attr.GetType().InvokeMember("get_Description",
@@ -124,7 +124,7 @@ namespace FSE
             lstSorter.Clear();
             foreach (MethodInfo mi in tyClass.GetMethods())
             {
-                Attribute attr = Attribute.GetCustomAttribute(mi, tyHackMatch);
+                Attribute attr = Attribute.GetCustomAttribute(mi, tyCodeDescription);
                 if (null != attr)
                 {
                     sDescription = (String)attr.GetType().InvokeMember("get_Description",

@@ -71,7 +71,7 @@ namespace FSE
             using (Mutex m = new Mutex(false, @"Global\FSE2"))
             {
                 // Waits 250 ms; failing means another instance owns the mutex.
-                if (!m.WaitOne(0xFA, false))
+                if (!m.WaitOne(250, false))
                 {
                     // Finding the window relies on the exact title the main form uses.
                     IntPtr hWnd = FindWindow(null, "Fiddler ScriptEditor");
