@@ -366,11 +366,11 @@ namespace Timeline
             }
 
             float scale = 0.10F;
-            ChartEntry oSession = listEntries[0];
+            ChartEntry oEntry = listEntries[0];
             iImageHeight = 250;
             // Duration runs from FiddlerBeginRequest to ServerDoneResponse. The bar positions
             // instead use offsets from the earliest ClientBeginRequest.
-            int iDuration = (int) ((oSession.Timers.ServerDoneResponse.Ticks - oSession.Timers.FiddlerBeginRequest.Ticks) / TimeSpan.TicksPerMillisecond);
+            int iDuration = (int) ((oEntry.Timers.ServerDoneResponse.Ticks - oEntry.Timers.FiddlerBeginRequest.Ticks) / TimeSpan.TicksPerMillisecond);
 
             if (bFixedScale)
             {
@@ -406,14 +406,14 @@ namespace Timeline
                 myPen.DashStyle = DashStyle.Dash;
                 Rectangle rc = new Rectangle(2, 100 + MAGICS.TitleRowHeight+MAGICS.TimerRowHeight, iImageWidth - 20, 200);
                 // The hit area is a fixed rectangle, not the drawn bars.
-                oSession.oDisplayRect = rc;
+                oEntry.oDisplayRect = rc;
 
                 // Without a first-byte time this is 0, which also skips the green marker below.
-                long iLeftSendingEnd = oSession.iTTFBMS > 0 ? (long)(oSession.iTTFBMS * scale) + 10 + MAGICS.LeftMarginWidth : 0;       
+                long iLeftSendingEnd = oEntry.iTTFBMS > 0 ? (long)(oEntry.iTTFBMS * scale) + 10 + MAGICS.LeftMarginWidth : 0;       
                 // The receive start is measured from FiddlerBeginRequest, while the sending end
                 // and finish are measured from the earliest ClientBeginRequest.
-                long iLeftRecStart = (long)((int)((oSession.Timers.FiddlerGotResponseHeaders.Ticks - oSession.Timers.FiddlerBeginRequest.Ticks) / TimeSpan.TicksPerMillisecond) * scale) + 10 + MAGICS.LeftMarginWidth;
-                long iLeftRecEndX = (long)(oSession.iFinishMS * scale) + 10 + MAGICS.LeftMarginWidth;
+                long iLeftRecStart = (long)((int)((oEntry.Timers.FiddlerGotResponseHeaders.Ticks - oEntry.Timers.FiddlerBeginRequest.Ticks) / TimeSpan.TicksPerMillisecond) * scale) + 10 + MAGICS.LeftMarginWidth;
+                long iLeftRecEndX = (long)(oEntry.iFinishMS * scale) + 10 + MAGICS.LeftMarginWidth;
 
                 // Draw session area
                 gDst.FillRectangle(Brushes.AliceBlue, 
@@ -453,7 +453,7 @@ namespace Timeline
 
                 // Draw data recieved
                 SessionTimers.NetTimestamps.NetTimestamp[] ndlTimes;
-                ndlTimes = oSession.oSession.Timers.ServerReads.ToFoldedArray(5);
+                ndlTimes = oEntry.oSession.Timers.ServerReads.ToFoldedArray(5);
                 int iRecBytes = 0;
                 // total bytes recieved
                 foreach (SessionTimers.NetTimestamps.NetTimestamp nt in ndlTimes) { iRecBytes += nt.cbRead; }
@@ -463,7 +463,7 @@ namespace Timeline
 
                 // Read timestamps are shifted so that the first read lands at the first-byte
                 // position on the axis.
-                long iNormalizedTime = oSession.iTTFBMS - ndlTimes[0].tsRead; // shift down by the first time
+                long iNormalizedTime = oEntry.iTTFBMS - ndlTimes[0].tsRead; // shift down by the first time
                 int iBytesTotalSoFar = 0;
 
                 // Each dot plots cumulative bytes against read time. Its height is the share of
